@@ -1,0 +1,5 @@
+namespace ISerialMP.Interop;
+public interface Implemented
+{
+    public bool IsImplemented { get; }
+}
