@@ -3,7 +3,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Text.Json;
-using Microsoft.Maui.ApplicationModel;
 using ISerialMP;
 
 

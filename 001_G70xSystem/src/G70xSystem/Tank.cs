@@ -139,7 +139,7 @@ namespace G70xSystem
     /// <summary>
     /// This is the base class that provide a generic structure for all product lines, each product will use a specialized class inheriting from this
     /// </summary>
-    public class G70xSys
+    public partial class G70xSys
     {
         
         
@@ -415,7 +415,7 @@ namespace G70xSystem
                 else if (parts[0].Equals(Product.G709BTP7.ToString()))
                 {
                     Util.WriteLogLine("G709BTP7 product detected");
-                    this.Product = Product.G709;
+                    this.Product = Product.G709BTP7;
                 }
                 else if (parts[0].Equals(Product.G708.ToString()))
                 {

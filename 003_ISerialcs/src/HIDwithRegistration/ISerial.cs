@@ -109,6 +109,7 @@ namespace ISerialMP
                         switch (Mode)
                         {
                             case RxMode.Synchronous:
+                            case RxMode.CRLF:
                                 break;
                             case RxMode.Event_NewLine:
                                 do
@@ -183,7 +184,7 @@ namespace ISerialMP
         /// <param name="timeout"> time in ms during which data has to be received or abort the operation</param>
         public async Task<ByteBuffer> ReadPacket(string cmd, uint timeout)
         {
-            if (Mode == RxMode.Synchronous)
+            if (Mode == RxMode.Synchronous || Mode == RxMode.CRLF)
             {
                 await Task.Run(async () =>
                 {
@@ -213,7 +214,7 @@ namespace ISerialMP
         /// <param name="timeout">time in ms during which data has to be received or abort the operation</param>
         public async Task<OperationResult> ReadLine(uint timeout)
         {
-            if (Mode == RxMode.Synchronous)
+            if (Mode == RxMode.Synchronous || Mode == RxMode.CRLF)
             {
                 string line = string.Empty;
                 bool successed = true;

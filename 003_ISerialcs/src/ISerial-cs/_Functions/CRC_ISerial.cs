@@ -27,7 +27,7 @@ namespace ISerialMP
         /// <summary>
         /// CRC32 with ethernet polynumeral
         /// </summary>
-        public static uint CRC32_Ethernet(byte[] data, uint firstCRC)
+        public static uint CRC32_Ethernet(byte[] data, uint firstCRC = 0xFFFFFFFF)
         {
             return CRC32(data, 0x04C11DB7, firstCRC);
         }

@@ -5,6 +5,7 @@ public enum RxMode
     Synchronous,
     Event_NewLine,
     Event_Timeout,
+    CRLF,
 }
 
 public enum IType
@@ -55,5 +56,7 @@ public enum DevicePresence
 {
     New,
     Updated,
-    Gone
+    Gone,
+    Attached,
+    Detached
 }

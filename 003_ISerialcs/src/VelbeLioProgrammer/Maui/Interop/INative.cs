@@ -2,10 +2,6 @@ using ISerialMP.Platforms.Windows.Interop;
 
 namespace ISerialMP.Interop;
 
-public interface INative
-{
-}
-
 public partial class NativeService : INative
 {
     public NativeService()
