@@ -1,4 +1,3 @@
-using DalnoNo;
 using CommunityToolkit.Maui.Layouts;
 using Microsoft.Maui.Controls;
 using System;

@@ -1,6 +1,3 @@
-using CommunityToolkit.Maui.Controls;
-using Microsoft.Maui.Handlers;
-
 namespace G70xToolMP.AppCore;
 
 public partial class MyCheckbox : ContentView

@@ -1,6 +1,5 @@
 using ISerialMP;
 using G70xSystem;
-using CommunityToolkit.Maui.Alerts;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
@@ -419,7 +418,15 @@ public partial class SystemView : ContentView
         }
     }
 
-    protected async Task loadSettings()
+    protected Task loadSettings() => LoadPreset(async g70 =>
+    {
+        await populateUI(g70);
+
+        fullModificationsCheck();
+    });
+
+    /// <summary>Picks a .s7x preset and applies it (SystemView's and Soul2Control's Load).</summary>
+    internal static async Task LoadPreset(Func<G70xSys, Task> apply)
     {
         FileResult? result = null;
 
@@ -457,9 +464,7 @@ public partial class SystemView : ContentView
 
                 if (g70 != null)
                 {
-                    await populateUI(g70);
-
-                    fullModificationsCheck();
+                    await apply(g70);
                 }
 
                 await AppX.Page.DisplayAlert("", "Preset Loaded", "Ok");
@@ -473,14 +478,17 @@ public partial class SystemView : ContentView
             await AppX.Page.DisplayAlert("Error", "Invalid Preset File", "Ok");
     }
 
-    protected async Task saveSettings()
+    protected Task saveSettings() => SavePreset(Sys);
+
+    /// <summary>Saves the system as a .s7x preset (SystemView's and Soul2Control's Save).</summary>
+    internal static async Task SavePreset(G70xSys Sys)
     {
         var status = await Permissions.CheckStatusAsync<Permissions.StorageWrite>();
 
         if (status == PermissionStatus.Granted)
         {
 
-            if (OperatingSystem.IsWindows() || OperatingSystem.IsIOSVersionAtLeast(14, 0) || OperatingSystem.IsAndroid())
+            if (OperatingSystem.IsWindows() || OperatingSystem.IsIOSVersionAtLeast(14, 0) || OperatingSystem.IsAndroid() || OperatingSystem.IsLinux())
             {
                 var options = new JsonSerializerOptions
                 {
