@@ -1,5 +1,6 @@
 using G70xDevice;
 using G70xSystem;
+using G70xToolMP.AppCore;
 using ISerialMP;
 using ISerialMP.Interop;
 
@@ -9,13 +10,14 @@ public class BleTests
 {
     static Display NewDisplay() => new("G709", "2.3.0", "778899", [11, 22, 33, 44, 55, 66, 77, 88], false);
 
-    /// <summary> The first record of that name that carries manufacturer data </summary>
-    static Task<NativeBLE.DeviceRecord> Discover(NativeService native, string name)
+    /// <summary> The first record of that name that carries manufacturer data (the level of the first tank, if given) </summary>
+    static Task<NativeBLE.DeviceRecord> Discover(NativeService native, string name, byte? level = null)
     {
         var found = new TaskCompletionSource<NativeBLE.DeviceRecord>();
         native.BLE.NewDeviceDiscovered += (_, r) =>
         {
-            if (r is NativeBLE.DeviceRecord b && b.Description!.StartsWith(name) && b.ManufacturerData.Count >= 14)
+            if (r is NativeBLE.DeviceRecord b && b.Description!.StartsWith(name) && b.ManufacturerData.Count >= 14
+                && (level == null || b.ManufacturerData[3] == level))
                 found.TrySetResult(b);
         };
         native.BLE.StartScanner();
@@ -40,8 +42,15 @@ public class BleTests
             if (Interlocked.Increment(ref reports) == 6) enough.TrySetResult();
         };
 
-        var record = await Discover(native, "G70x-Scan");
-        Assert.Equal([0xFF, 0xFF, 0x80, 11, 22, 33, 44, 55, 66, 77, 88], record.ManufacturerData.Take(11));
+        var record = new PRecord(await Discover(native, "G70x-Scan"));
+        Assert.Equal([11, 22, 33, 44, 55, 66, 77, 88], record.TankState);
+        Assert.True(record.Beacon);
+
+        display.Levels = [99, 22, 33, 44, 55, 66, 77, 101];
+        var later = new PRecord(await Discover(native, "G70x-Scan", 99));
+        Assert.Equal(record, later);
+        record.Update(later);
+        Assert.Equal([99, 22, 33, 44, 55, 66, 77, 101], record.TankState);
         await enough.Task.WaitAsync(TimeSpan.FromSeconds(10));
         lock (names) Assert.All(names, n => Assert.StartsWith("G70x-Scan", n));
 
