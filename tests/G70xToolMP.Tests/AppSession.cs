@@ -48,7 +48,7 @@ public sealed class AppSession : IDisposable
     {
         var lines = Text.Split('\n');
         var line = lines.Skip(Array.FindLastIndex(lines, l => l.StartsWith("== ") && !l.StartsWith("== popup")))
-            .First(l => char.IsDigit(l[0]) && l.Contains(text));
+            .First(l => l.Length > 0 && char.IsDigit(l[0]) && l.Contains(text));
         return int.Parse(line[..line.IndexOf('.')]);
     }
 

@@ -49,6 +49,7 @@ public partial class SystemView : ContentView
         tanks.AddRange([fresh1, grey1, black1, fresh2, grey2, black2, grey3, lpg]);
 
         foreach (var tank in tanks) tank.Clicked += Tank_Clicked;
+        foreach (var tank in tanks) tank.Modified += Tank_Modified;
 
         lpg.CalibrationButton.Clicked += CalibrationButton_Clicked;
         reloadButton.Clicked += ReloadButton_Clicked;
@@ -176,6 +177,7 @@ public partial class SystemView : ContentView
 
         brSlider.Value = sys.Brightness + 1;   // 0 - 9
         brLabel.Text = "BR " + brSlider.Value.ToString();
+        slider_val = (int)brSlider.Value;
 
         backup.Item1 = sys.Brightness;
         backup.Item2 = sys.AlwaysOnDisplay;
@@ -239,7 +241,7 @@ public partial class SystemView : ContentView
         }
     }
 
-    private void Tank_Modified(object? sender, CheckedChangedEventArgs e)
+    private void Tank_Modified(object? sender, EventArgs e)
     {
         if (sender is GTank tank)
         {
@@ -261,7 +263,7 @@ public partial class SystemView : ContentView
 
         for (int i = 0; i < tanks.Count; i++)
         {
-            modified |= checkIfTankIsModified(tanks[i], Sys.Tanks[i]);
+            modified = checkIfTankIsModified(tanks[i], Sys.Tanks[i]);
             modified |= checkIfSetpointIsModified(tanks[i], Sys.Tanks[i]);
 
             tanks[i].IsModified = modified;
@@ -369,6 +371,7 @@ public partial class SystemView : ContentView
         if (Sys != null)
         {
             Sys.SaveKey = (ushort)savekey;
+            Sys.Brightness = (byte)backup.Item1;
             Sys.C4PMode = backup.Item3;
             Sys.AlwaysOnDisplay = backup.Item2;
 
@@ -590,7 +593,7 @@ public partial class SystemView : ContentView
             {
                 slider_val = selected;
                 brLabel.Text = "BR " + slider_val.ToString();
-                Sys.Brightness = (byte)(slider_val - 1);     //1..10 => 0..9
+                backup.Item1 = (byte)(slider_val - 1);     //1..10 => 0..9
                 checkIfDisplayPanelIsModified();
             }
         }
