@@ -79,6 +79,15 @@ public class AppTests : IClassFixture<AppTests.Session>
     }
 
     [Fact]
+    public void Connect_UnknownProduct_IsRefusedWithAnAlert()
+    {
+        Select("G999");
+        Tap("Button: Connect");
+        app.WaitFor("Alert: Connection failed: Unknown or silent device");
+        Assert.Contains("Button: Connect", Screen);
+    }
+
+    [Fact]
     public void ConnectBTP7_ShowsItsConfigurationAndLevels_ThenCloses()
     {
         var (display, _) = Select("G709BTP7");
