@@ -18,7 +18,6 @@ namespace Microsoft.Maui.Storage
 
     public class FileResult(string fullPath)
     {
-        public string FullPath => fullPath;
         public string FileName => Path.GetFileName(fullPath);
 
         public Task<Stream> OpenReadAsync() => Task.FromResult<Stream>(File.OpenRead(fullPath));
