@@ -62,10 +62,13 @@ public class AppTests : IClassFixture<AppTests.Session>
         Until(shown);
     }
 
+    /// <summary> Closes the display's view and checks that its port is closed </summary>
     void Close()
     {
+        var port = OnPage(p => ((SystemView)p.FindByName<ContentView>("systemArea").Content!).Sys.Port);
         Tap("Button: Close");
         Until("Button: Connect");
+        Assert.False(port.IsOpen);
     }
 
     [Fact]
@@ -99,9 +102,7 @@ public class AppTests : IClassFixture<AppTests.Session>
         display.Levels = [12, 25, 110, 0, 0, 0, 0, 100];
         Until(" Fresh 1 [12%]");
 
-        var port = OnPage(p => ((SystemView)p.FindByName<ContentView>("systemArea").Content!).Sys.Port);
         Close();
-        Assert.False(port.IsOpen);
     }
 
     [Fact]
@@ -214,19 +215,17 @@ public class AppTests : IClassFixture<AppTests.Session>
     }
 
     [Fact]
-    public void SoulV1_HasNoShutdownAlarm_AndWritesItsTankConfiguration()
+    public void SoulV1_HasNoShutdownAlarm_WritesItsTankConfiguration_ThenCloses()
     {
-        var (display, lost) = Select("SOUL", "1.2.0");
+        var (display, _) = Select("SOUL", "1.2.0");
         Connect("Button: Load");
         Assert.DoesNotContain("Shutdown Setpoint", Screen);
         TapTank("Black 1");
         app.Enter($"tap {app.Line("Black 1") + 2}");
         Tap("Button: Write");
-        app.WaitFor("Alert: : ");
+        app.WaitFor("Alert: : OK\n");
         Assert.Equal(1, display.Configuration[2 * 4 + 3]);
-
-        lost.Remove();
-        Until("Button: Connect");
+        Close();
     }
 
     [Fact]

@@ -286,7 +286,8 @@ namespace G70xSystem
             {
                 var res = Util.CleanString(bytes.ToString());
                 var strs = res.Split('\r');
-                if(strs[strs.Length - 2].Equals("OK"))
+                LastResponse = new OperationResult(strs[strs.Length - 2].Equals("OK"), strs[strs.Length - 2]);
+                if(LastResponse.Result)
                     Util.WriteLogLine("Saved successfully");
                 else
                     Util.WriteLogLine("Save failed");
@@ -306,7 +307,8 @@ namespace G70xSystem
             {
                 var resp = Util.CleanString(bytes.ToString());
                 var strs = resp.Split('\r');
-                if (resp.Contains("ERROR"))
+                LastResponse = new OperationResult(!resp.Contains("ERROR"), strs[1]);
+                if (!LastResponse.Result)
                     Util.WriteLogLine("Calibration failed");
                 else
                     Util.WriteLogLine("Calibrated LPG successfully");

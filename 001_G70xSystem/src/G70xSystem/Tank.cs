@@ -526,7 +526,7 @@ namespace G70xSystem
         /// </summary>
         virtual public void Stop()
         {
-            
+            onStopped();
         }
 
         #region Port Control
