@@ -22,6 +22,8 @@ public class Display
     public bool InBootLoader { get; private set; }
     /// <summary> Flip one byte of the next firmware slice received, as a damaged link would </summary>
     public bool CorruptNextSlice { get; set; }
+    /// <summary> Lose the last character before the line end of the next answer, as a damaged link would </summary>
+    public bool TruncateNextAnswer { get; set; }
     /// <summary> The flash from AppBase on, as far as it was written </summary>
     public byte[] Image => flash.ToArray();
 
@@ -237,6 +239,11 @@ public class Display
                 string text;
                 try { text = Answer(line.ToString()); }
                 catch (ArgumentException) { text = "ERROR\r"; }
+                if (TruncateNextAnswer)
+                {
+                    text = text.Remove(text.Length - 2, 1);
+                    TruncateNextAnswer = false;
+                }
                 var answer = Encoding.ASCII.GetBytes(text);
                 line.Clear();
                 stream.Write(answer, 0, answer.Length);

@@ -55,6 +55,12 @@ public class ProtocolTests
         Assert.Equal(sys.OutputSwitchNC, readBack.OutputSwitchNC);
         Assert.Equal((7, true, true), (readBack.Brightness, readBack.AlwaysOnDisplay, readBack.C4PMode));
         Assert.Equal(readBack.Tanks[0].WarningSetpoint, display.Configuration[1] & 0x7F);
+
+        // In its boot loader the display answers ERROR: the configuration is neither read nor saved
+        Assert.True((await port.ReadLine("AT+BOOTL=0\r", 750)).Result);
+        Assert.False(await readBack.GetConfiguration());
+        Assert.False(await sys.Write());
+        Assert.Equal("ERROR", sys.LastResponse.String);
     }
 
     [Fact]
@@ -76,6 +82,13 @@ public class ProtocolTests
         var packet = await update.Task.Within();
         Assert.Equal(new byte[] { 10, 20, 30, 40, 50, 60, 70, 105 }, packet.Levels.Take(8));
         Assert.Equal(3, packet.ActiveTank);
+
+        // A damaged answer is dropped and the updates go on
+        var later = new TaskCompletionSource<G70xSys.UpdatePacket>();
+        sys.Update += (_, u) => { if (u.Levels[0] == 11) later.TrySetResult(u); };
+        display.TruncateNextAnswer = true;
+        display.Levels = [11, 20, 30, 40, 50, 60, 70, 105];
+        Assert.Equal(3, (await later.Task.Within()).ActiveTank);
 
         sys.Stop();
         await stopped.Task.WaitAsync(TimeSpan.FromSeconds(10));
@@ -112,6 +125,11 @@ public class ProtocolTests
         Assert.True(await btp7.CalibrateLPG());
         Assert.Equal("LPG CALIBRATION OK", btp7.LastResponse.String);
         Assert.True(display.LpgCalibrated);
+
+        // In its boot loader the display answers ERROR: nothing is saved
+        Assert.True((await port.ReadLine("AT+BOOTL=0\r", 750)).Result);
+        Assert.False(await btp7.SetConfiguration());
+        Assert.Equal("ERROR", btp7.LastResponse.String);
     }
 
     [Fact]
@@ -168,5 +186,15 @@ public class ProtocolTests
         await updater.Update();
         Assert.False(updater.UpdateSuccessful);
         Assert.Contains("CRC Doesn't Match", messages);
+
+        // A display that does not answer the setup command: the update still ends
+        var (_, silentPath) = G70xDevice.Pty.Open();
+        var silent = new SerialPort(silentPath, BaudRate.b115200);
+        Assert.True((await silent.Open()).Result);
+        var unanswered = new G709BTP7Updater(silent, new G709BTP7Updater.Firmware(0x08003800, image));
+        unanswered.Message += (_, m) => messages.Add(m);
+        messages.Clear();
+        await unanswered.Update();
+        Assert.Equal(["No response to firmware setup command", "[END]"], messages);
     }
 }

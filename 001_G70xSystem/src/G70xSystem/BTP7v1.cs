@@ -58,6 +58,8 @@ namespace G70xSystem
                     else
                     {
                         Util.WriteLogLine("Saving settings failed: " + response.String);
+                        // The device answered but refused the configuration: nothing was saved
+                        response = new OperationResult(false, response.String);
                     }
                 }
                 else
@@ -131,6 +133,11 @@ namespace G70xSystem
                     }
 
 
+                }
+                else
+                {
+                    // Nothing came back at all
+                    LastResponse = new OperationResult(false, "Calibration Timeout");
                 }
 
             }

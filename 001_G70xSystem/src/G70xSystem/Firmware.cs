@@ -237,11 +237,11 @@ namespace G70xSystem
         {
             GenericFirmware firmware = UpdatePayload;
             bool updateResult = false;
+            UpdateSuccessful = false;
             bool result = await this.setupFirmwareUpdate();
             if (result)
             {
                 updateResult = false;
-                UpdateSuccessful = false;
                 // We send the sectors in reverse order because we need the last one first
                 for (int i = firmware.Sectors.Count - 1; i > -1; i--)
                 {
@@ -294,8 +294,8 @@ namespace G70xSystem
                     UpdateSuccessful = false;
                     onMessage("Firmware update failed, please try again, this unit no longer holds a valid program");
                 }
-                onMessage("[END]");
             }
+            onMessage("[END]");
 
         }
 

@@ -296,7 +296,10 @@ namespace G70xSystem
                 return true;
             }
             else
+            {
+                LastResponse = new OperationResult(false, "No response to save command");
                 Util.WriteLogLine("No response to save command");
+            }
 
             return false;
         }
@@ -316,7 +319,10 @@ namespace G70xSystem
                 return true;
             }
             else
+            {
+                LastResponse = new OperationResult(false, "No calibration response");
                 Util.WriteLogLine("No calibration response");
+            }
 
             return false;
         }

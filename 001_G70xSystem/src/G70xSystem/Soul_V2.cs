@@ -80,13 +80,14 @@ namespace G70xSystem
                     if (result.Result)
                     {
                         var rs = new string[2];
-                        rs[0] = result.String.Substring(0, 4);
-                        if (result.String.Substring(0, 4).Equals("CFG="))
+                        rs[0] = result.String.PadRight(4).Substring(0, 4);
+                        if (rs[0].Equals("CFG="))
                             RawData = result.String.Substring(4);
                         else
                         {
                             rs = result.String.Split(",");
-                            RawData = rs[1];
+                            if (rs.Length > 1)
+                                RawData = rs[1];
                         }
 
                         if (rs.Length > 1)
@@ -132,7 +133,10 @@ namespace G70xSystem
                         Util.WriteLogLine(result.String ?? "");
                     }
                     else
+                    {
                         Util.WriteLogLine("Saving settings failed: " + result.String);
+                        result = new OperationResult(false, result.String);
+                    }
                 }
                 else
                 {
@@ -181,6 +185,8 @@ namespace G70xSystem
                     }
                     return false;
                 }
+                else
+                    LastResponse = new OperationResult(false, "Calibration Timeout");
             }
             finally
             {
@@ -300,10 +306,10 @@ namespace G70xSystem
         }
         public void StartUpdateThread()
         {
+            Online = true;
             _ = Task.Run(async () =>
             {
                 semaphoreRelease();
-                Online = true;
                 var sw = new Stopwatch();
                 sw.Start();
                 while (Online)
@@ -327,7 +333,7 @@ namespace G70xSystem
                                     var up = new UpdatePacket();
                                     up.Levels.AddRange(ba);
 
-                                    if (ba.Length > 10)
+                                    if (ba.Length > 11)
                                     {
                                         var lev = (short)(new ByteBuffer(ba).GetInt16(10));
                                         up.ActiveTank = lev;
@@ -337,6 +343,11 @@ namespace G70xSystem
                                     onUpdate(up);
                                 }
                             }
+                            sw.Restart();
+                        }
+                        catch (FormatException)
+                        {
+                            // A damaged payload is dropped like a missing one
                             sw.Restart();
                         }
                         finally

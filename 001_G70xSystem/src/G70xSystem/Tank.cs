@@ -428,7 +428,7 @@ namespace G70xSystem
                     return false;
                 }
             }
-            return true;
+            return parts.Length > 4;
         }
 
         /// <summary>
@@ -539,12 +539,11 @@ namespace G70xSystem
         {
             await Task.Run(() =>
             {
-                while (portTaken)
+                while (Interlocked.Exchange(ref portTaken, true))
                 {
                     Thread.Sleep(1);
                 }
                 this.Port?.Clear();
-                portTaken = true;
             });
         }
 

@@ -46,7 +46,7 @@ namespace G70xSystem
             if (lines.Count > 0)
             {
                 if (lines.Last().Length == 0)
-                    lines.Remove(lines.Last());
+                    lines.RemoveAt(lines.Count - 1);
             }
             return lines.ToArray();
         }
