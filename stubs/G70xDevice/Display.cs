@@ -22,6 +22,8 @@ public class Display
     public bool InBootLoader { get; private set; }
     /// <summary> Flip one byte of the next firmware slice received, as a damaged link would </summary>
     public bool CorruptNextSlice { get; set; }
+    /// <summary> Take commands in but answer none, as a display whose firmware hangs </summary>
+    public bool Silent { get; set; }
     /// <summary> The flash from AppBase on, as far as it was written </summary>
     public byte[] Image => flash.ToArray();
 
@@ -234,6 +236,7 @@ public class Display
                 char c = (char)buffer[i];
                 if (c == '\n') continue;
                 if (c != '\r') { line.Append(c); continue; }
+                if (Silent) { line.Clear(); continue; }
                 string text;
                 try { text = Answer(line.ToString()); }
                 catch (ArgumentException) { text = "ERROR\r"; }

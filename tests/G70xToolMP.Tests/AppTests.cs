@@ -215,11 +215,20 @@ public class AppTests : IClassFixture<AppTests.Session>
     }
 
     [Fact]
-    public void SoulV1_HasNoShutdownAlarm_WritesItsTankConfiguration_ThenCloses()
+    public void SoulV1_HasNoShutdownAlarm_ReloadsAndWritesItsTankConfiguration_ThenCloses()
     {
         var (display, _) = Select("SOUL", "1.2.0");
         Connect("Button: Load");
         Assert.DoesNotContain("Shutdown Setpoint", Screen);
+        TapTank("Black 1");
+        app.Enter($"tap {app.Line("Black 1") + 2}");
+        app.Enter($"set {app.Line("Slider: 0 (0..100)")} 40");
+        Tap("Button: Reload");
+        Until("Button: Load");
+        Assert.Contains("Slider: 0 (0..100)", Screen);
+        var view = OnPage(p => (SystemView)p.FindByName<ContentView>("systemArea").Content!);
+        Assert.False(app.OnUi(() => view.FindByName<GTank>("black1").TankData.Enabled).Result);
+
         TapTank("Black 1");
         app.Enter($"tap {app.Line("Black 1") + 2}");
         Tap("Button: Write");
@@ -229,7 +238,7 @@ public class AppTests : IClassFixture<AppTests.Session>
     }
 
     [Fact]
-    public void FirmwareUpdate_UpdatesTheDisplay_AndRefusesOtherFiles()
+    public void FirmwareUpdate_UpdatesTheDisplay_RefusesOtherFiles_AndGivesUpOnASilentDisplay()
     {
         var (display, _) = Select("G709BTP7");
         var image = new byte[3000];
@@ -253,6 +262,11 @@ public class AppTests : IClassFixture<AppTests.Session>
         File.Move(file, Path.ChangeExtension(file, ".bin"), true);
         app.Enter(Path.ChangeExtension(file, ".bin"));
         Until("Invalid File");
+
+        display.Silent = true;
+        Tap("Button: Update");
+        Until("The device didn't answer, aborting.");
+        Until("Button: Cancel");
         Tap("Button: Cancel");
         Until("Button: Connect");
     }

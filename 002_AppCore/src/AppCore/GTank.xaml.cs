@@ -188,9 +188,7 @@ public partial class GTank : ContentView
 
         set
         {
-            level = value > -1 ? value : 0;
-            level = value < 101 ? value : 100;
-            level = value;
+            level = value > -1 ? value : 0;     // above 100: a TankException code
             if (level < 101)
             {
                 levelBar.Progress = level / 100f;

@@ -100,7 +100,7 @@ public partial class SmallTank: ContentView
     private static void OnIDChanged(BindableObject bindable, object oldValue, object newValue) {
         SmallTank smallTank = (SmallTank) bindable;
         int id = (int) newValue;
-        id = (id < 8) ? id : 1;
+        id = (id < 8) ? id : 8;
         smallTank.mainBorder.Background = GTank.TankColor[id];
         smallTank.label.Text = GTank.TankLabels[id];
     }

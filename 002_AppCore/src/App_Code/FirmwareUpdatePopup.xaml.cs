@@ -39,11 +39,18 @@ public partial class FirmwareUpdatePopup : Popup
         Loaded += FirmwareUpdatePopup_Loaded;
 	}
 
-    private void OpenButton_Clicked(object? sender, EventArgs e)
+    private async void OpenButton_Clicked(object? sender, EventArgs e)
     {
         if (sender is Button b)
         {
-            LoadFirmware();
+            try
+            {
+                await LoadFirmware();
+            }
+            catch (Exception ex)
+            {
+                WriteLogLine(ex.Message);
+            }
         }
     }
 
@@ -65,7 +72,7 @@ public partial class FirmwareUpdatePopup : Popup
             AppX.DialogIsOpen = false;
         }
 		if (result == null) return;
-        Stream s =await result.OpenReadAsync();
+        using Stream s =await result.OpenReadAsync();
         if (Path.GetExtension(result.FileName).Contains("g709"))
         {
             var allbytes=new byte[s.Length];
@@ -92,7 +99,6 @@ public partial class FirmwareUpdatePopup : Popup
         {
             WriteLogLine("Invalid File");
         }
-        s.Close();
 	}
 
     public async void WriteLog(string text)
@@ -177,7 +183,7 @@ public partial class FirmwareUpdatePopup : Popup
                         if (sr.Result)
                         {
                             WriteLogLine(sr.String+"1");
-                            Thread.Sleep(500);
+                            await Task.Delay(500);
                             // test again to make sure we are in the bootloader
                             x = await port.ReadLine("@?\r", 750);
                             if (x.Result)
@@ -185,7 +191,7 @@ public partial class FirmwareUpdatePopup : Popup
                                 if (x.String.Contains("BOOT"))
                                 {
                                     readyToUpdate = true;
-                                    Thread.Sleep(500);
+                                    await Task.Delay(500);
                                 }
                                 else
                                 {
@@ -218,6 +224,11 @@ public partial class FirmwareUpdatePopup : Popup
                     {
                         port?.Close();
                     }
+                }
+                else
+                {
+                    WriteLogLine("The device didn't answer, aborting.");
+                    port.Close();
                 }
             }
             else

@@ -27,7 +27,7 @@ namespace G70xToolMP.AppCore
             if (sender is Entry entry && !string.IsNullOrWhiteSpace(args.NewTextValue))
             {
                 bool isValid = args.NewTextValue.ToCharArray().All(x => validCharacters.Contains(x));
-                entry.Text = isValid ? args.NewTextValue : args.NewTextValue.Remove(args.NewTextValue.Length - 1);
+                entry.Text = isValid ? args.NewTextValue : string.Concat(args.NewTextValue.Where(x => validCharacters.Contains(x)));
             }
         }
     }

@@ -125,6 +125,7 @@ public partial class SystemView : ContentView
             keypadButton.IsVisible = sys is BTP7v1;
             keypadButton.IsVisible = sys is BTP7v1;
 
+            if (Sys != null) Sys.Update -= Sys_Update;
             Sys?.Stop();
 
             this.Sys = sys;
@@ -275,11 +276,12 @@ public partial class SystemView : ContentView
         //First the tank
         modified = checkIfTankIsModified(tanks[index], Sys.Tanks[index]);
         int target = warningControl.SelectedTargetIndex;
-        if (target > -1 && target < 12) modified = (warningControl.OutputConfig[target] != Sys.OutputPolarity[target]);
+        if (target > -1 && target < Sys.OutputPolarity.Count) modified |= (warningControl.OutputConfig[target] != Sys.OutputPolarity[target]);
         warningControl.IsModified = modified;
 
+        modified = checkIfTankIsModified(tanks[index], Sys.Tanks[index]);
         target = shutdownControl.SelectedTargetIndex;
-        if (target > -1 && target < 12) modified = (shutdownControl.OutputConfig[target] != Sys.OutputPolarity[target]);
+        if (target > -1 && target < Sys.OutputPolarity.Count) modified |= (shutdownControl.OutputConfig[target] != Sys.OutputPolarity[target]);
         shutdownControl.IsModified = modified;
 
         checkIfDisplayPanelIsModified();
@@ -296,7 +298,7 @@ public partial class SystemView : ContentView
             {
                 var modified = checkIfSetpointIsModified(tank, Sys.Tanks[index]);
                 var target = ac.SelectedTargetIndex;
-                if (target > -1 && target < 12) modified |= (ac.OutputConfig[ac.SelectedTargetIndex] != Sys.OutputPolarity[ac.SelectedTargetIndex]);
+                if (target > -1 && target < Sys.OutputPolarity.Count) modified |= (ac.OutputConfig[ac.SelectedTargetIndex] != Sys.OutputPolarity[ac.SelectedTargetIndex]);
                 tank.IsModified = modified;
                 ac.IsModified = modified;
                 changed[index] = modified;
@@ -410,9 +412,9 @@ public partial class SystemView : ContentView
     {
         if (reload)     //reset to current Sys's state
         {
-            if (Sys is Soul_V2 s2)
+            if (Sys != null)
             {
-                await populateUI(s2);
+                await populateUI(Sys);
             }
         }
         else
@@ -457,9 +459,9 @@ public partial class SystemView : ContentView
         {
             try
             {
-                await result.OpenReadAsync();
+                using Stream stream = await result.OpenReadAsync();
 
-                StreamReader reader = new(await result.OpenReadAsync());
+                using StreamReader reader = new(stream);
                 string body = reader.ReadToEnd();
 
 
@@ -481,7 +483,13 @@ public partial class SystemView : ContentView
             await AppX.Page.DisplayAlert("Error", "Invalid Preset File", "Ok");
     }
 
-    protected Task saveSettings() => SavePreset(Sys);
+    protected Task saveSettings()
+    {
+        var preset = new Soul_V2(Sys) { Brightness = (byte)backup.Item1, AlwaysOnDisplay = backup.Item2, C4PMode = backup.Item3 };
+        preset.Import(Sys);
+        for (int i = 0; i < tanks.Count; i++) preset.Tanks[i].Import(tanks[i].TankData);     // the edits held, as Write sends them
+        return SavePreset(preset);
+    }
 
     /// <summary>Saves the system as a .s7x preset (SystemView's and Soul2Control's Save).</summary>
     internal static async Task SavePreset(G70xSys Sys)
