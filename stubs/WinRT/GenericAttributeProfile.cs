@@ -8,6 +8,7 @@ public enum GattCommunicationStatus
 {
     Success,
     Unreachable,
+    ProtocolError,
 }
 
 [Flags]
@@ -81,6 +82,9 @@ public sealed class GattCharacteristic(Guid uuid, GattCharacteristicProperties p
     public Task<GattCommunicationStatus> WriteValueAsync(IBuffer value, GattWriteOption writeOption)
     {
         if (Written == null) return Task.FromResult(GattCommunicationStatus.Unreachable);
+        // A write without response carries at most one PDU less the 3-byte header: a longer value is refused
+        if (writeOption == GattWriteOption.WriteWithoutResponse && value.Length > Service.Session.MaxPduSize - 3)
+            return Task.FromResult(GattCommunicationStatus.ProtocolError);
         Written(value.ToArray());
         return Task.FromResult(GattCommunicationStatus.Success);
     }

@@ -34,11 +34,13 @@ public class BleTests
         var native = new NativeService();
         native.BLE.ScanFilters = ["G70x-Scan"];
         var names = new List<string>();
-        int reports = 0;
+        int reports = 0, news = 0;
         var enough = new TaskCompletionSource();
+        var first = new TaskCompletionSource();
         native.BLE.NewDeviceDiscovered += (_, r) =>
         {
             lock (names) names.Add(r.Description!);
+            if (r.DeviceEvent == DevicePresence.New && Interlocked.Increment(ref news) == 1) first.TrySetResult();
             if (Interlocked.Increment(ref reports) == 6) enough.TrySetResult();
         };
 
@@ -49,10 +51,13 @@ public class BleTests
         display.Levels = [99, 22, 33, 44, 55, 66, 77, 101];
         var later = new PRecord(await Discover(native, "G70x-Scan", 99));
         Assert.Equal(record, later);
+        Assert.Single(new HashSet<PRecord> { record, later });
         record.Update(later);
         Assert.Equal([99, 22, 33, 44, 55, 66, 77, 101], record.TankState);
         await enough.Task.WaitAsync(TimeSpan.FromSeconds(10));
         lock (names) Assert.All(names, n => Assert.StartsWith("G70x-Scan", n));
+        await first.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(1, news);      // the display's first advertisement; the later ones are updates
 
         var ended = new TaskCompletionSource();
         native.BLE.BLEScanEnded += (_, _) => ended.TrySetResult();
@@ -70,6 +75,7 @@ public class BleTests
         var port = record.MakePort;
         Assert.IsType<BLE.Client>(port);
         Assert.True((await port.Open()).Result);
+        port.BaseStream.Flush();
         var sys = new G70xSys(port);
         Assert.True(await sys.GetVersion());
         Assert.Equal(Product.G709, sys.Product);

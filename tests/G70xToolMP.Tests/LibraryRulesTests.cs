@@ -16,11 +16,14 @@ public class LibraryRulesTests
         b.AddFloat(1.5f);
         b.AddBool(true);
         b.AddString("AB");
+        b.AddBool(false);
 
         Assert.Equal(0xBEEF, b.GetUInt16());
         Assert.Equal(-5, b.GetInt32());
         Assert.Equal(1.5f, b.GetFloat());
         Assert.True(b.GetBool());
+        Assert.Equal("AB", b.GetString(2));
+        Assert.False(b.GetBool());
         Assert.Equal(-5, b.GetInt32(2));
         Assert.True(b.SetPointer(2));
         Assert.Equal(-5, b.GetInt32());

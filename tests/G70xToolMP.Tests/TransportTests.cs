@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using G70xDevice;
 using ISerialMP;
 
@@ -5,12 +6,24 @@ namespace G70xToolMP.Tests;
 
 public class TransportTests
 {
+    [DllImport("libc")] static extern int open(string path, int flags);
+    [DllImport("libc")] static extern int tcgetattr(int fd, byte[] termios);
+    [DllImport("libc")] static extern int close(int fd);
+
     [Fact]
     public async Task ReadLine_OnSilentDisplay_TimesOut()
     {
         var (_, path) = Pty.Open();
         var port = new SerialPort(path, BaudRate.b115200);
+        port.DevInfo.SpecialObject = new SerialPortConfig { Parity = Parity.Even, DataBits = 7, StopBits = StopBits.Two };
         Assert.True((await port.Open()).Result);
+
+        // the terminal got the config's framing: its c_cflag has CSTOPB (a pseudo-terminal keeps 8 bits and no parity)
+        var termios = new byte[256];
+        int fd = open(path, 2 | 0x100);
+        tcgetattr(fd, termios);
+        close(fd);
+        Assert.Equal(0x40u, BitConverter.ToUInt32(termios, 8) & 0x40);
 
         var line = await port.ReadLine("AT+SN?\r", 200);
         Assert.False(line.Result);
@@ -55,6 +68,21 @@ public class TransportTests
         public void Receive() => readStream();
     }
 
+    /// <summary> A link that takes a while for each report, and counts the reports written while another one was </summary>
+    class SlowStream : MemoryStream
+    {
+        int writing;
+        public int Overlaps;
+
+        public override async Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken token)
+        {
+            if (Interlocked.Increment(ref writing) > 1) Interlocked.Increment(ref Overlaps);
+            await Task.Delay(20);
+            lock (this) Write(buffer, offset, count);
+            Interlocked.Decrement(ref writing);
+        }
+    }
+
     [Fact]
     public async Task Hid_FramesReports()
     {
@@ -67,6 +95,12 @@ public class TransportTests
         Assert.Equal(data[..62], reports[3..65]);
         Assert.Equal([1, 0, 26], reports[130..133]);
         Assert.Equal(data[124..], reports[133..]);
+
+        var slow = new SlowStream();
+        var hid = new HidOnStream(slow);
+        await Task.WhenAll(hid.Write(data), hid.Write([7, 7]));
+        Assert.Equal(0, slow.Overlaps);
+        Assert.Equal([.. reports, 1, 0, 2, 7, 7], slow.ToArray());
 
         var report = new byte[64];
         report[2] = 3;

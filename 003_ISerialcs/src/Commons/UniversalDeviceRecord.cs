@@ -79,7 +79,7 @@ namespace ISerialMP
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return NativeRecord.GetHashCode();
         }
     }
 }

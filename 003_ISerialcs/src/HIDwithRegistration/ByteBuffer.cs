@@ -96,6 +96,7 @@ namespace ISerialMP
                 retval = Encoding.ASCII.GetString(ToArray());
                 int length = pos + len < Count ? len : Count - pos;
                 retval = retval.Substring(pos, length);
+                ptr += length;
             }
             return retval;
         }

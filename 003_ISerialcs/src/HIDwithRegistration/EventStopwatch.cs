@@ -44,6 +44,7 @@ namespace ISerialMP
                 } while (elapsed < Timeout && running);
                 lock (sw_lock)
                 {
+                    if (sw.IsRunning && sw.ElapsedMilliseconds < Timeout) { checkSW(); return; } // restarted since the last poll: keep polling
                     if (sw.IsRunning) OnElapsed(EventArgs.Empty);
                     sw.Stop();
                 }

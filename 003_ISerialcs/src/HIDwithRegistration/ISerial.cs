@@ -17,7 +17,7 @@ namespace ISerialMP
         /// </summary>
         public event EventHandler<OperationResult>? ConnectionChanged;
         protected EventStopwatch sw = new();
-        private SemaphoreSlim pLock = new(1, 1);
+        protected SemaphoreSlim pLock = new(1, 1);
         protected ThreadSafeBuffer buffer = new();
 
         protected void OnConnectionChanged(OperationResult args) => UIContext.Post(_ => ConnectionChanged?.Invoke(this, args), null);
@@ -30,7 +30,7 @@ namespace ISerialMP
         /// informative log event
         /// </summary>
         public event EventHandler<string>? LogEvent;
-        protected void onLogEvent(string msg) => UIContext.Post(_ => LogEvent?.Invoke(this, msg + Environment.NewLine), null);
+        protected void onLogEvent(string msg) => UIContext.Post(_ => LogEvent?.Invoke(this, msg), null);
         /// <summary> carachter that signals the end of a data string </summary>
         public char LineTerminator { get; set; } = '\r';
         /// <summary> timeout used in the reception engine - default 100 ms</summary>
@@ -54,8 +54,7 @@ namespace ISerialMP
         {
             if (Mode == RxMode.Event_Timeout)
             {
-                ByteBuffer argst = new(buffer.ToArray());
-                buffer.Clear();
+                ByteBuffer argst = new(buffer.TakeRange(0, buffer.Count));
                 OnDataReceived(argst);
             }
             else
@@ -201,8 +200,7 @@ namespace ISerialMP
                         prev_count = present_value;
                     }
                 });
-                ByteBuffer argst = new(buffer.ToArray());
-                buffer.Clear();
+                ByteBuffer argst = new(buffer.TakeRange(0, buffer.Count));
                 return argst;
             }
             else
@@ -259,8 +257,7 @@ namespace ISerialMP
         /// </summary>
         public ByteBuffer ReadAll()
         {
-            ByteBuffer retval = new(buffer.ToArray());
-            buffer.Clear();
+            ByteBuffer retval = new(buffer.TakeRange(0, buffer.Count));
             return retval;
         }
         public static ISerial Dummy { get; private set; } = new();

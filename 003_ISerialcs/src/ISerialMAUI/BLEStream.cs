@@ -219,17 +219,17 @@ public class BLEStream : Stream
     /// <param name="buff">The buffer containing data to write to the stream.</param>
     /// <param name="offset">The zero-based byte offset in the buffer at which to begin copying bytes to the stream.</param>
     /// <param name="count">The maximum number of bytes to write.</param>
-    public override async void Write(byte[] buff, int offset, int count)
+    public override void Write(byte[] buff, int offset, int count)
     {
         GattCommunicationStatus resp;
 
-        if (this.writeCharacteristic != null)
+        for (int sent = 0; sent < count && this.writeCharacteristic != null; sent += this.MTU) // one MTU at a time
         {
             DataWriter writer = new();
-            writer.WriteBytes(buff.Skip(offset).Take(count).ToArray());
+            writer.WriteBytes(buff.Skip(offset + sent).Take(Math.Min(this.MTU, count - sent)).ToArray());
             try
             {
-                resp = await this.writeCharacteristic?.WriteValueAsync(writer.DetachBuffer(), GattWriteOption.WriteWithoutResponse)!;
+                resp = this.writeCharacteristic!.WriteValueAsync(writer.DetachBuffer(), GattWriteOption.WriteWithoutResponse).GetAwaiter().GetResult();
             }
             catch (ObjectDisposedException ex)
             {
@@ -240,52 +240,61 @@ public class BLEStream : Stream
     }
 
     protected ConcurrentQueue<byte[]> txQueue = new ConcurrentQueue<byte[]>();
+    private SemaphoreSlim txLock = new(1, 1);
 
     public async void Write2(byte[] buff, int offset, int count)
     {
         byte[] data = new byte[count];
         Array.Copy(buff, offset, data, 0, count);
 
-        if (this.txQueue.Count == 0)
+        await this.txLock.WaitAsync(); // one send at a time, in the order of the calls
+        try
         {
-            await Task.Run(async () =>
-             {
-                 ByteBuffer txdata = new(data);
-                 do
+            if (this.txQueue.Count == 0)
+            {
+                await Task.Run(async () =>
                  {
-                     List<byte> tempList = txdata.GetRange(0, (txdata.Count < this.MTU) ? txdata.Count : this.MTU);
-                     txdata.RemoveRange(0, tempList.Count);
+                     ByteBuffer txdata = new(data);
+                     do
+                     {
+                         List<byte> tempList = txdata.GetRange(0, (txdata.Count < this.MTU) ? txdata.Count : this.MTU);
+                         txdata.RemoveRange(0, tempList.Count);
 
-                     DataWriter writer = new();
-                     writer.WriteBytes(tempList.ToArray());
-                     try
-                     {
-                         if (this.writeCharacteristic != null)
+                         DataWriter writer = new();
+                         writer.WriteBytes(tempList.ToArray());
+                         try
                          {
-                             await this.writeCharacteristic?.WriteValueAsync(writer.DetachBuffer(), GattWriteOption.WriteWithoutResponse)!;
+                             if (this.writeCharacteristic != null)
+                             {
+                                 await this.writeCharacteristic?.WriteValueAsync(writer.DetachBuffer(), GattWriteOption.WriteWithoutResponse)!;
+                             }
                          }
-                     }
-                     catch (ObjectDisposedException ex)
-                     {
-                         Console.WriteLine("Null characteristic");
-                         this.Close();
-                         break;
-                     }
+                         catch (ObjectDisposedException ex)
+                         {
+                             Console.WriteLine("Null characteristic");
+                             this.Close();
+                             break;
+                         }
 
-                     if (txdata.Count == 0 && this.txQueue.Count > 0)
-                     {
-                         byte[] buffz = [];
-                         if (this.txQueue.TryDequeue(out buffz))
+                         if (txdata.Count == 0 && this.txQueue.Count > 0)
                          {
-                             txdata = new ByteBuffer(buffz!);
+                             byte[] buffz = [];
+                             if (this.txQueue.TryDequeue(out buffz))
+                             {
+                                 txdata = new ByteBuffer(buffz!);
+                             }
                          }
-                     }
-                 } while (txdata.Count > 0);
-             });
-            return;
+                     } while (txdata.Count > 0);
+                 });
+                return;
+            }
+
+            this.txQueue.Enqueue(data);
         }
-
-        this.txQueue.Enqueue(data);
+        finally
+        {
+            this.txLock.Release();
+        }
     }
 
     /// <summary>
@@ -299,7 +308,7 @@ public class BLEStream : Stream
     /// of bytes requested if that many bytes are not currently available, or zero if the end of the stream is reached.</returns>
     public override int Read(byte[] dst, int offset, int count)
     {
-        while (this.connected)
+        while (this.connected || this.buffer.Count > 0)
         {
             if (this.buffer.Count > 0)
             {
@@ -323,7 +332,7 @@ public class BLEStream : Stream
 
     protected void destroyConnection()
     {
-        if (this.connected)
+        if (this.connected || this.BLEDevice != null)
         {
             onLogEvent("Trying to destroy BLE Connection");
             this.connected = false;
@@ -365,7 +374,7 @@ public class BLEStream : Stream
         get => throw new NotSupportedException();
         set => throw new NotSupportedException();
     }
-    public override void Flush() => throw new NotSupportedException();
+    public override void Flush() { }
     public override bool CanRead => true;
     public override bool CanSeek => false;
     public override bool CanWrite => true;

@@ -156,21 +156,21 @@ namespace ISerialMP
                 }
                 if (!good) return;
 
-                if (!Advertisements.Contains(record))
+                lock (advLock)
                 {
-                    lock (advLock)
+                    if (!Advertisements.Contains(record))
                     {
                         Advertisements.Add(record);
-                        OnBroadcastEvent(new BroadcastBundle(record, DevicePresence.Updated));
-                    }
-                } else
-                {
-                    var index = Advertisements.IndexOf(record);
-                    if (index > -1)
+                        OnBroadcastEvent(new BroadcastBundle(record, DevicePresence.New));
+                    } else
                     {
-                        var item = Advertisements[index];
-                        item.Update(args);
-                        OnBroadcastEvent(new BroadcastBundle(item, DevicePresence.New));
+                        var index = Advertisements.IndexOf(record);
+                        if (index > -1)
+                        {
+                            var item = Advertisements[index];
+                            item.Update(args);
+                            OnBroadcastEvent(new BroadcastBundle(item, DevicePresence.Updated));
+                        }
                     }
                 }
             }
@@ -209,6 +209,7 @@ namespace ISerialMP
                 Address = args.BluetoothAddress;
                 Contents = args.Advertisement;
                 Type = args.AdvertisementType;
+                Update(args);
             }
 
             public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;

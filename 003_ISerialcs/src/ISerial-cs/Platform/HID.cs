@@ -92,25 +92,33 @@ namespace ISerialMP
 
         public override async TaskEx Write(byte[] data)
         {
-            if (txQueue.Count == 0)
-                await TaskEx.Run(async () =>
-                {
-                    ByteBuffer buff = new ByteBuffer(data);
-                    do
+            await pLock.WaitAsync(); // one transfer at a time, so that the reports of two writes do not interleave
+            try
+            {
+                if (txQueue.Count == 0)
+                    await TaskEx.Run(async () =>
                     {
-                        var b = buff.GetRange(0, buff.Count < reportSize ? buff.Count : reportSize);
-                        buff.RemoveRange(0, b.Count);
-                        b.InsertRange(0, new byte[] { 1, 0, (byte)b.Count });
+                        ByteBuffer buff = new ByteBuffer(data);
+                        do
+                        {
+                            var b = buff.GetRange(0, buff.Count < reportSize ? buff.Count : reportSize);
+                            buff.RemoveRange(0, b.Count);
+                            b.InsertRange(0, new byte[] { 1, 0, (byte)b.Count });
 
-                        await BaseStream.WriteAsync(b.ToArray(), 0, b.Count);
-                        if (buff.Count == 0 && txQueue.Count > 0)
-                            if (txQueue.TryDequeue(out byte[]? b1))
-                                buff = new ByteBuffer(b1 ?? new byte[] { });
-                    }
-                    while (buff.Count > 0);
-                });
-            else
-                txQueue.Enqueue(data);
+                            await BaseStream.WriteAsync(b.ToArray(), 0, b.Count);
+                            if (buff.Count == 0 && txQueue.Count > 0)
+                                if (txQueue.TryDequeue(out byte[]? b1))
+                                    buff = new ByteBuffer(b1 ?? new byte[] { });
+                        }
+                        while (buff.Count > 0);
+                    });
+                else
+                    txQueue.Enqueue(data);
+            }
+            finally
+            {
+                pLock.Release();
+            }
         }
 
         /// <summary>
@@ -211,7 +219,7 @@ namespace ISerialMP
             }
             public void Stop()
             {
-                Devices.Clear();
+                lock (Devices) Devices.Clear();
                 Scanning = false;
             }
 
@@ -230,33 +238,36 @@ namespace ISerialMP
 
                     while (Scanning && sw.ElapsedMilliseconds <= duration)
                     {
-                        foreach (VidPidPair p in Filter)
+                        lock (Devices) // Stop clears the list from another thread
                         {
-                            foreach (DeviceRecord d in GetHidDevices(p.VID, p.PID))
+                            foreach (VidPidPair p in Filter)
                             {
-                                var i = Devices.IndexOf(d);
-                                if (i < 0)
+                                foreach (DeviceRecord d in GetHidDevices(p.VID, p.PID))
                                 {
-                                    Devices.Add(d);
-                                    OnHidAttachmentEvent(d, true);
+                                    var i = Devices.IndexOf(d);
+                                    if (i < 0)
+                                    {
+                                        Devices.Add(d);
+                                        OnHidAttachmentEvent(d, true);
+                                    }
+                                    else Devices[i].Update();
                                 }
-                                else Devices[i].Update();
                             }
-                        }
 
-                        toDelete.Clear();
-                        foreach (var p in Devices)
-                        {
-                            if (DateTime.UtcNow - p.TimeStamp > new TimeSpan(0, 0, 0, 1, 5))
+                            toDelete.Clear();
+                            foreach (var p in Devices)
                             {
-                                toDelete.Add(p);
-                                UIContext.Post(s => OnHidAttachmentEvent(p, false), null);
+                                if (DateTime.UtcNow - p.TimeStamp > new TimeSpan(0, 0, 0, 1, 5))
+                                {
+                                    toDelete.Add(p);
+                                    UIContext.Post(s => OnHidAttachmentEvent(p, false), null);
+                                }
                             }
-                        }
 
-                        if (toDelete.Count > 0)
-                            foreach (DeviceRecord p in toDelete)
-                                Devices.Remove(p);
+                            if (toDelete.Count > 0)
+                                foreach (DeviceRecord p in toDelete)
+                                    Devices.Remove(p);
+                        }
 
                         System.Threading.Thread.Sleep(750);
                     }

@@ -100,6 +100,12 @@ namespace ISerialMP
                 }
 
                 p = new System.IO.Ports.SerialPort(Name, (int)BaudRate);
+                if (prop != null)
+                {
+                    if (prop.Parity != Parity.NotSet) p.Parity = (System.IO.Ports.Parity)prop.Parity;
+                    if (prop.StopBits != StopBits.NotSet) p.StopBits = (System.IO.Ports.StopBits)prop.StopBits;
+                    p.DataBits = prop.DataBits;
+                }
                 await TaskEx.Run(() =>
                  {
                      try
@@ -223,7 +229,7 @@ namespace ISerialMP
             }
             public void Stop()
             {
-                Devices.Clear();
+                lock (Devices) Devices.Clear();
                 Scanning = false;
             }
 
@@ -249,26 +255,29 @@ namespace ISerialMP
                         if (IsEnabled)
                         {
                             var ll = GetSerialPorts();
-                            foreach (var p in ll)
+                            lock (Devices) // Stop and the removals posted below change the list from other threads
                             {
-                                var i = Devices.IndexOf(p);
-                                if (i < 0)
+                                foreach (var p in ll)
                                 {
-                                    Devices.Add(p);
-                                    OnSerialPortAttached(p, true);
-                                }
-                                else Devices[i].Update();
-                            }
-
-                            foreach (var p in Devices)
-                            {
-                                if (DateTime.UtcNow - p.TimeStamp > new TimeSpan(0, 0, 0, 1, 5))
-                                {
-                                    UIContext.Post(s =>
+                                    var i = Devices.IndexOf(p);
+                                    if (i < 0)
                                     {
-                                        Devices.Remove(p);
-                                        OnSerialPortAttached(p, false);
-                                    }, null);
+                                        Devices.Add(p);
+                                        OnSerialPortAttached(p, true);
+                                    }
+                                    else Devices[i].Update();
+                                }
+
+                                foreach (var p in Devices)
+                                {
+                                    if (DateTime.UtcNow - p.TimeStamp > new TimeSpan(0, 0, 0, 1, 5))
+                                    {
+                                        UIContext.Post(s =>
+                                        {
+                                            lock (Devices) Devices.Remove(p);
+                                            OnSerialPortAttached(p, false);
+                                        }, null);
+                                    }
                                 }
                             }
                         }

@@ -79,7 +79,15 @@ namespace ISerialMP
 
         public byte[] ToArray()
         {
-            return list.ToArray();
+            lockBuffer.Wait();
+            try
+            {
+                return list.ToArray();
+            }
+            finally
+            {
+                lockBuffer.Release();
+            }
         }
 
         public void Clear()
