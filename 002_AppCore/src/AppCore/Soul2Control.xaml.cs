@@ -59,11 +59,7 @@ public partial class Soul2Control : ContentView
 
     public Task SaveSettings()
     {
-        var preset = new Soul_V2(System);
-        preset.Import(System);
-        for (int i = 0; i < tanks.Count; i++) preset.Tanks[i].Import(tanks[i].TankData);     // the settings held, as WriteSettings sends them
-        (preset.Brightness, preset.AlwaysOnDisplay, preset.C4PMode) = display;
-        return SystemView.SavePreset(preset);
+        return SystemView.SavePreset(System, tanks, display);
     }
 
     public async Task WriteSettings()

@@ -483,17 +483,14 @@ public partial class SystemView : ContentView
             await AppX.Page.DisplayAlert("Error", "Invalid Preset File", "Ok");
     }
 
-    protected Task saveSettings()
-    {
-        var preset = new Soul_V2(Sys) { Brightness = (byte)backup.Item1, AlwaysOnDisplay = backup.Item2, C4PMode = backup.Item3 };
-        preset.Import(Sys);
-        for (int i = 0; i < tanks.Count; i++) preset.Tanks[i].Import(tanks[i].TankData);     // the edits held, as Write sends them
-        return SavePreset(preset);
-    }
+    protected Task saveSettings() => SavePreset(Sys, tanks, backup);
 
-    /// <summary>Saves the system as a .s7x preset (SystemView's and Soul2Control's Save).</summary>
-    internal static async Task SavePreset(G70xSys Sys)
+    /// <summary>Saves the system with the tank and display edits held as a .s7x preset (SystemView's and Soul2Control's Save).</summary>
+    internal static async Task SavePreset(G70xSys system, IList<GTank> tanks, (int, bool, bool) display)
     {
+        var Sys = new Soul_V2(system) { Brightness = (byte)display.Item1, AlwaysOnDisplay = display.Item2, C4PMode = display.Item3 };
+        Sys.Import(system);
+        for (int i = 0; i < tanks.Count; i++) Sys.Tanks[i].Import(tanks[i].TankData);     // the edits held, as Write sends them
         var status = await Permissions.CheckStatusAsync<Permissions.StorageWrite>();
 
         if (status == PermissionStatus.Granted)
