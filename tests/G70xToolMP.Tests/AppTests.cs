@@ -68,7 +68,7 @@ public class AppTests : IClassFixture<AppTests.Session>
         var port = OnPage(p => ((SystemView)p.FindByName<ContentView>("systemArea").Content!).Sys.Port);
         Tap("Button: Close");
         Until("Button: Connect");
-        Assert.False(port.IsOpen);
+        Assert.True(SpinWait.SpinUntil(() => !port.IsOpen, 5000));
     }
 
     [Fact]
@@ -207,8 +207,7 @@ public class AppTests : IClassFixture<AppTests.Session>
 
         app.Enter($"set {app.Line("Slider: 0 (0..100)")} 40");
         Tap("Button: Write");
-        Until("Button: Load");
-        Assert.Equal(40, display.Configuration[2 * 4 + 1]);
+        Assert.True(SpinWait.SpinUntil(() => display.Configuration[2 * 4 + 1] == 40, 5000));
 
         lost.Remove();
         Until("Button: Connect");

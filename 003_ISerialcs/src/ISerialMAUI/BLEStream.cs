@@ -27,6 +27,7 @@ public class BLEStream : Stream
     public int MTU { protected set; get; } = BLEStream.safeMtu;
     public bool IsOpen => this.writeCharacteristic != null && this.readCharacteristic != null;
     private volatile bool connected = false;
+    private readonly object closeLock = new(); // the device's status event and the reader's Close can both tear down
 
     // Supported BLE Devices (currently 2)
 
@@ -332,6 +333,7 @@ public class BLEStream : Stream
 
     protected void destroyConnection()
     {
+        lock (this.closeLock)
         if (this.connected || this.BLEDevice != null)
         {
             onLogEvent("Trying to destroy BLE Connection");
