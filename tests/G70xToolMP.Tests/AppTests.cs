@@ -207,6 +207,7 @@ public class AppTests : IClassFixture<AppTests.Session>
 
         app.Enter($"set {app.Line("Slider: 0 (0..100)")} 40");
         Tap("Button: Write");
+        Until("Button: Load");
         Assert.True(SpinWait.SpinUntil(() => display.Configuration[2 * 4 + 1] == 40, 5000));
 
         lost.Remove();
