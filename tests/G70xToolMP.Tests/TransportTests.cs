@@ -44,7 +44,7 @@ public class TransportTests
 
         await port.Write("AT+VERSTR\r");
         await two.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal(["AT+VERSTR", "G709BTP7_HW1_123456_FW_2.1.0"], lines);
+        Assert.Equal(["AT+VERSTR", "G709BTP7_HW1_123456_FW_2.1.0"], lines.Order());     // the default UIContext posts to the pool, in no set order
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => port.ReadLine(100));
         await Assert.ThrowsAsync<InvalidOperationException>(() => port.ReadPacket("AT+SN?\r", 100));
