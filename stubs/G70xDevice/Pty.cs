@@ -7,6 +7,7 @@ namespace G70xDevice;
 public static class Pty
 {
     const int O_RDWR = 2, O_NOCTTY = 0x100, TCSANOW = 0;
+    static readonly object nameLock = new();     // ptsname answers in one buffer for the whole process
 
     [DllImport("libc", SetLastError = true)] static extern int posix_openpt(int flags);
     [DllImport("libc", SetLastError = true)] static extern int grantpt(int fd);
@@ -26,7 +27,8 @@ public static class Pty
         int master = posix_openpt(O_RDWR | O_NOCTTY);
         if (master < 0 || grantpt(master) != 0 || unlockpt(master) != 0)
             throw new IOException($"No pseudo-terminal: errno {Marshal.GetLastWin32Error()}");
-        string path = Marshal.PtrToStringAnsi(ptsname(master))!;
+        string path;
+        lock (nameLock) path = Marshal.PtrToStringAnsi(ptsname(master))!;
         int slave = open(path, O_RDWR | O_NOCTTY);
         var termios = new byte[256];
         tcgetattr(slave, termios);

@@ -11,6 +11,9 @@ static class DisplayPort
     // The library waits on pool threads (ReadLine, ReadPacket): enough of them for the tests running side by side
     static DisplayPort() => ThreadPool.SetMinThreads(64, 64);
 
+    // Each open port keeps a poll loop running: the tests close theirs as they end
+    static readonly List<SerialPort> opened = [];
+
     public static async Task<(Display Display, SerialPort Port)> Open(string product = "G709BTP7", string version = "2.1.0",
         byte[]? levels = null, bool calibrated = false)
     {
@@ -18,9 +21,20 @@ static class DisplayPort
         var (master, path) = Pty.Open();
         display.Start(master);
         var port = new SerialPort(path, BaudRate.b115200);
+        lock (opened) opened.Add(port);
         var open = await port.Open();
         Assert.True(open.Result, open.String);
         return (display, port);
+    }
+
+    /// <summary> Closes the ports opened so far (the tests that open them run one at a time) </summary>
+    public static void CloseAll()
+    {
+        lock (opened)
+        {
+            opened.ForEach(p => p.Close());
+            opened.Clear();
+        }
     }
 
     /// <summary> Waits for a task with a bounded timeout </summary>

@@ -3,8 +3,11 @@ using ISerialMP;
 
 namespace G70xToolMP.Tests;
 
-public class ProtocolTests
+[Collection("Display ports")]
+public class ProtocolTests : IDisposable
 {
+    public void Dispose() => DisplayPort.CloseAll();
+
     [Theory]
     [InlineData("SOUL", Product.SOUL)]
     [InlineData("G708", Product.G708)]

@@ -4,8 +4,11 @@ using ISerialMP;
 
 namespace G70xToolMP.Tests;
 
-public class TransportTests
+[Collection("Display ports")]
+public class TransportTests : IDisposable
 {
+    public void Dispose() => DisplayPort.CloseAll();
+
     [DllImport("libc")] static extern int open(string path, int flags);
     [DllImport("libc")] static extern int tcgetattr(int fd, byte[] termios);
     [DllImport("libc")] static extern int close(int fd);
