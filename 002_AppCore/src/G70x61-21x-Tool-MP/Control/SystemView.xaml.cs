@@ -274,12 +274,13 @@ public partial class SystemView : ContentView
         int index = (int)(focusedTank?.ID ?? TankId.Fresh_1);
 
         //First the tank
-        modified = checkIfTankIsModified(tanks[index], Sys.Tanks[index]);
+        bool tankModified = checkIfTankIsModified(tanks[index], Sys.Tanks[index]);
+        modified = tankModified;
         int target = warningControl.SelectedTargetIndex;
         if (target > -1 && target < Sys.OutputPolarity.Count) modified |= (warningControl.OutputConfig[target] != Sys.OutputPolarity[target]);
         warningControl.IsModified = modified;
 
-        modified = checkIfTankIsModified(tanks[index], Sys.Tanks[index]);
+        modified = tankModified;
         target = shutdownControl.SelectedTargetIndex;
         if (target > -1 && target < Sys.OutputPolarity.Count) modified |= (shutdownControl.OutputConfig[target] != Sys.OutputPolarity[target]);
         shutdownControl.IsModified = modified;
