@@ -136,7 +136,6 @@ namespace ISerialMP
 
             private void Watcher_Received(BluetoothLEAdvertisementWatcher sender, BluetoothLEAdvertisementReceivedEventArgs args)
             {
-                var ad = args.Advertisement;
                 var record = new DeviceRecord(args);
 
                 if (ShowConnectableOnly == true && args.IsConnectable == false) return;
@@ -269,16 +268,14 @@ namespace ISerialMP
 
             public override bool Equals(object? obj)
             {
-                if (obj is DeviceRecord)
+                if (obj is DeviceRecord b)
                 {
-                    var b = (DeviceRecord)obj;
                     return Address.Equals(b.Address);
                 }
 
                 var converted = obj?.GetType().GetProperty("Address")?.GetValue(obj);
-                if (converted is ulong)
+                if (converted is ulong value)
                 {
-                    var value = (ulong)converted;
                     return Address.Equals(value);
                 }
                 return false;

@@ -81,8 +81,7 @@ public class BLEStream : Stream
         {
             foreach (WBLEDevRecord candidate in supportedDevices)
             {
-                Guid testval = candidate.Service;
-                if (testval.Equals(service.Uuid))
+                if (candidate.Service.Equals(service.Uuid))
                 {
                     device = candidate;
                     this.DeviceName = device.Name;
@@ -222,15 +221,13 @@ public class BLEStream : Stream
     /// <param name="count">The maximum number of bytes to write.</param>
     public override void Write(byte[] buff, int offset, int count)
     {
-        GattCommunicationStatus resp;
-
         for (int sent = 0; sent < count && this.writeCharacteristic != null; sent += this.MTU) // one MTU at a time
         {
             DataWriter writer = new();
             writer.WriteBytes(buff.Skip(offset + sent).Take(Math.Min(this.MTU, count - sent)).ToArray());
             try
             {
-                resp = this.writeCharacteristic!.WriteValueAsync(writer.DetachBuffer(), GattWriteOption.WriteWithoutResponse).GetAwaiter().GetResult();
+                this.writeCharacteristic!.WriteValueAsync(writer.DetachBuffer(), GattWriteOption.WriteWithoutResponse).GetAwaiter().GetResult();
             }
             catch (ObjectDisposedException ex)
             {
@@ -279,10 +276,9 @@ public class BLEStream : Stream
 
                          if (txdata.Count == 0 && this.txQueue.Count > 0)
                          {
-                             byte[] buffz = [];
-                             if (this.txQueue.TryDequeue(out buffz))
+                             if (this.txQueue.TryDequeue(out byte[]? queued))
                              {
-                                 txdata = new ByteBuffer(buffz!);
+                                 txdata = new ByteBuffer(queued);
                              }
                          }
                      } while (txdata.Count > 0);

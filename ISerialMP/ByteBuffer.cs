@@ -34,8 +34,7 @@ namespace ISerialMP
         {
             try
             {
-                List<byte> rang = GetRange(pos, len);
-                return Encoding.ASCII.GetString(rang.ToArray()).Trim('\0');
+                return Encoding.ASCII.GetString(GetRange(pos, len).ToArray()).Trim('\0');
             }
             catch (Exception ex)
             {
@@ -116,8 +115,7 @@ namespace ISerialMP
             string data = ToString();
             try
             {
-                byte[] enc;
-                enc = Convert.FromBase64String(data);
+                byte[] enc = Convert.FromBase64String(data);
                 Clear();
                 AddRange(enc);
                 return true;
@@ -144,56 +142,47 @@ namespace ISerialMP
 
         public void AddUInt16(ushort value)
         {
-            byte[] temp = BitConverter.GetBytes(value);
-            AddRange(temp);
+            AddRange(BitConverter.GetBytes(value));
         }
 
         public void AddInt16(short value)
         {
-            byte[] temp = BitConverter.GetBytes(value);
-            AddRange(temp);
+            AddRange(BitConverter.GetBytes(value));
         }
 
         public void AddUInt32(uint value)
         {
-            byte[] temp = BitConverter.GetBytes(value);
-            AddRange(temp);
+            AddRange(BitConverter.GetBytes(value));
         }
 
         public void AddInt32(int value)
         {
-            byte[] temp = BitConverter.GetBytes(value);
-            AddRange(temp);
+            AddRange(BitConverter.GetBytes(value));
         }
 
         public void AddUInt64(ulong value)
         {
-            byte[] temp = BitConverter.GetBytes(value);
-            AddRange(temp);
+            AddRange(BitConverter.GetBytes(value));
         }
 
         public void AddInt64(long value)
         {
-            byte[] temp = BitConverter.GetBytes(value);
-            AddRange(temp);
+            AddRange(BitConverter.GetBytes(value));
         }
 
         public void AddFloat(float value)
         {
-            byte[] temp = BitConverter.GetBytes(value);
-            AddRange(temp);
+            AddRange(BitConverter.GetBytes(value));
         }
 
         public void AddDouble(double value)
         {
-            byte[] temp = BitConverter.GetBytes(value);
-            AddRange(temp);
+            AddRange(BitConverter.GetBytes(value));
         }
 
         public void AddBool(bool value)
         {
-            byte[] temp = BitConverter.GetBytes(value);
-            AddRange(temp);
+            AddRange(BitConverter.GetBytes(value));
         }
 
         public void AddString(string value) => AddRange(Encoding.ASCII.GetBytes(value));
@@ -238,7 +227,7 @@ namespace ISerialMP
 
         public ushort GetUInt16()
         {
-            ushort value = (ushort)BitConverter.ToUInt16(ToArray(), ptr);
+            ushort value = BitConverter.ToUInt16(ToArray(), ptr);
             ptr += 2;
             return value;
         }
@@ -315,56 +304,47 @@ namespace ISerialMP
 
         public short GetInt16(int location)
         {
-            short value = BitConverter.ToInt16(ToArray(), location);
-            return value;
+            return BitConverter.ToInt16(ToArray(), location);
         }
 
         public ushort GetUInt16(int location)
         {
-            ushort value = (ushort)BitConverter.ToUInt16(ToArray(), location);
-            return value;
+            return BitConverter.ToUInt16(ToArray(), location);
         }
         public int GetInt32(int location)
         {
-            int value = BitConverter.ToInt32(ToArray(), location);
-            return value;
+            return BitConverter.ToInt32(ToArray(), location);
         }
 
         public uint GetUInt32(int location)
         {
-            uint value = BitConverter.ToUInt32(ToArray(), location);
-            return value;
+            return BitConverter.ToUInt32(ToArray(), location);
         }
 
         public long GetInt64(int location)
         {
-            long value = BitConverter.ToInt64(ToArray(), location);
-            return value;
+            return BitConverter.ToInt64(ToArray(), location);
         }
 
         public ulong GetUInt64(int location)
         {
-            ulong value = BitConverter.ToUInt64(ToArray(), location);
-            return value;
+            return BitConverter.ToUInt64(ToArray(), location);
         }
         public float GetFloat(int location)
         {
-            float value = BitConverter.ToSingle(ToArray(), location);
-            return value;
+            return BitConverter.ToSingle(ToArray(), location);
         }
 
         public double GetDouble(int location)
         {
-            double value = BitConverter.ToDouble(ToArray(), location);
-            return value;
+            return BitConverter.ToDouble(ToArray(), location);
         }
 
         public bool GetBool(int location)
         {
             try
             {
-                bool value = Convert.ToBoolean(this[location]);
-                return value;
+                return Convert.ToBoolean(this[location]);
             }
             catch
             {

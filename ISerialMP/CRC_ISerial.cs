@@ -10,14 +10,13 @@ namespace ISerialMP
         /// </summary>
         public static uint CRC32(byte[] data, uint poly, uint firstCRC)
         {
-            uint polynumerial = poly;
             uint crc32 = firstCRC;
             foreach (byte d in data)
             {
                 crc32 ^= (uint)(d << 24);
                 for (int i = 0; i < 8; i++)
                     if ((crc32 & 0x80000000) != 0)
-                        crc32 = (crc32 << 1) ^ polynumerial;
+                        crc32 = (crc32 << 1) ^ poly;
                     else
                         crc32 <<= 1;
             }
@@ -38,7 +37,6 @@ namespace ISerialMP
         public static ushort CRC16(byte[] data, ushort poly, ushort firstCRC)
         {
             ushort crc = firstCRC;
-            ushort poly_ = poly;
 
             for(int i = 0; i < data.Length; i++) 
             {
@@ -47,7 +45,7 @@ namespace ISerialMP
                 for (int j = 0; j < 8; j++)
                 {
                     if ((crc & 0x8000) > 0)
-                        crc = (ushort)((crc << 1) ^ poly_);
+                        crc = (ushort)((crc << 1) ^ poly);
                     else
                         crc <<= 1;
                 }

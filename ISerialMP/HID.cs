@@ -164,13 +164,12 @@ namespace ISerialMP
 
             public override bool Equals(object? obj)
             {
-                if (obj is DeviceRecord)
+                if (obj is DeviceRecord h)
                 {
-                    DeviceRecord h = (DeviceRecord)obj;
                     return Serial.Equals(h.Serial);
                 }
                 var s = obj?.GetType()?.GetProperty("Serial")?.GetValue(obj);
-                if (s is not null and string ss && ss != null)
+                if (s is string ss)
                     return Serial.Equals(ss);
                 else
                     return false;
@@ -193,9 +192,9 @@ namespace ISerialMP
 
             public event AttachmentEvent HidAttachmentEvent;
 
-            protected void OnHidAttachmentEvent(DeviceRecord adv, bool attached)
+            protected void OnHidAttachmentEvent(DeviceRecord record, bool attached)
             {
-                UIContext.Post(s => HidAttachmentEvent?.Invoke(this, adv, attached), null);
+                UIContext.Post(s => HidAttachmentEvent?.Invoke(this, record, attached), null);
             }
 
             public bool Scanning { get; protected set; }

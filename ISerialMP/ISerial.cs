@@ -54,8 +54,7 @@ namespace ISerialMP
         {
             if (Mode == RxMode.Event_Timeout)
             {
-                ByteBuffer argst = new(buffer.TakeRange(0, buffer.Count));
-                OnDataReceived(argst);
+                OnDataReceived(new ByteBuffer(buffer.TakeRange(0, buffer.Count)));
             }
             else
                 sw.Stop();
@@ -200,8 +199,7 @@ namespace ISerialMP
                         prev_count = present_value;
                     }
                 });
-                ByteBuffer argst = new(buffer.TakeRange(0, buffer.Count));
-                return argst;
+                return new ByteBuffer(buffer.TakeRange(0, buffer.Count));
             }
             else
                 throw new InvalidOperationException("Readpacket can be used only when port is configured as Synchronous");
@@ -215,29 +213,29 @@ namespace ISerialMP
             if (Mode == RxMode.Synchronous || Mode == RxMode.CRLF)
             {
                 string line = string.Empty;
-                bool successed = true;
+                bool succeeded = true;
                 await Task.Run(() =>
                 {
                     Stopwatch sw = new();
                     sw.Restart();
                     int pos = -1;
-                    while (((pos = buffer.IndexOf((byte)LineTerminator)) < 0) && successed)
+                    while (((pos = buffer.IndexOf((byte)LineTerminator)) < 0) && succeeded)
                     {
                         if (sw.ElapsedMilliseconds < timeout)
                             Thread.Sleep(1);
                         else
                         {
                             sw.Reset();
-                            successed = false;
+                            succeeded = false;
                         }
                     }
-                    if (successed)
+                    if (succeeded)
                     {
                         line = Encoding.ASCII.GetString(buffer.TakeRange(0, pos));
                         buffer.RemoveAt(0);
                     }
                 });
-                return new OperationResult(successed, line);
+                return new OperationResult(succeeded, line);
             }
             else
                 throw new InvalidOperationException("Readpacket can be used only when port is configured as Synchronous");
@@ -257,8 +255,7 @@ namespace ISerialMP
         /// </summary>
         public ByteBuffer ReadAll()
         {
-            ByteBuffer retval = new(buffer.TakeRange(0, buffer.Count));
-            return retval;
+            return new ByteBuffer(buffer.TakeRange(0, buffer.Count));
         }
         public static ISerial Dummy { get; private set; } = new();
         public static SynchronizationContext UIContext { get; set; } = new WrongContext(nameof(ISerial));

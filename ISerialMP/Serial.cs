@@ -27,10 +27,10 @@ namespace ISerialMP
                 foreach (var p in HidSharp.DeviceList.Local.GetSerialDevices())
                 {
                     var FriendlyName = p.GetFriendlyName().Split('(')[0].Trim();
-                    var i = new DeviceRecord(p.GetFileSystemName(), FriendlyName);
-                    if (!i.Description.Contains("Bluetooth") || IncludeBluetoothPorts)
+                    var record = new DeviceRecord(p.GetFileSystemName(), FriendlyName);
+                    if (!record.Description.Contains("Bluetooth") || IncludeBluetoothPorts)
                     {
-                        l.Add(i);
+                        l.Add(record);
                     }
                 }
                 return l;
@@ -50,7 +50,7 @@ namespace ISerialMP
         /// <summary>
         /// Returns the Serial UART BaudRate
         /// </summary>
-        public new BaudRate BaudRate => DevInfo.BaudRate;
+        public BaudRate BaudRate => DevInfo.BaudRate;
 
         public DeviceRecord DevInfo { get; protected set; }
 
@@ -196,13 +196,13 @@ namespace ISerialMP
         /// </summary>
         public class Scanner
         {
-            public delegate void AttachmentEvent(object sender, DeviceRecord hidRecord, bool attached);
+            public delegate void AttachmentEvent(object sender, DeviceRecord record, bool attached);
 
             public event AttachmentEvent SerialPortAttached;
 
-            protected void OnSerialPortAttached(DeviceRecord adv, bool attached)
+            protected void OnSerialPortAttached(DeviceRecord record, bool attached)
             {
-                UIContext.Post(s => SerialPortAttached?.Invoke(this, adv, attached), null);
+                UIContext.Post(s => SerialPortAttached?.Invoke(this, record, attached), null);
             }
 
             /// <summary>

@@ -68,10 +68,9 @@ namespace ISerialMP
 
         public override bool Equals(object? obj)
         {
-            if (obj != null && obj is UniversalDeviceRecord)
+            if (obj is UniversalDeviceRecord u)
             {
-                UniversalDeviceRecord u = obj as UniversalDeviceRecord;
-                return NativeRecord.Equals(u?.NativeRecord);
+                return NativeRecord.Equals(u.NativeRecord);
             }
             else
                 return false;

@@ -39,7 +39,7 @@ namespace ISerialMP
         /// <summary>
         /// A list of default Vendor ID and Product ID for cube from ST, which is the most successful sample of developer to use here.
         /// </summary>
-        public static readonly VidPidPair STM_HID_CubeMX = new VidPidPair(0x48_3, 0x57_50);
+        public static readonly VidPidPair STM_HID_CubeMX = new VidPidPair(0x0483, 0x5750);
 
         /// <summary>
         /// Currently the only known sample of

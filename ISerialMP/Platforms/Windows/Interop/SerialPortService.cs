@@ -23,10 +23,10 @@ namespace ISerialMP.Platforms.Windows.Interop
 
         public override bool Enabled { get => scanner.IsEnabled; set => scanner.IsEnabled = value; }
 
-        private void Scanner_SerialPortAttached(object sender, SerialPort.DeviceRecord hidRecord, bool attached)
+        private void Scanner_SerialPortAttached(object sender, SerialPort.DeviceRecord serialRecord, bool attached)
         {
             var r = new DeviceRecord(
-                        hidRecord,
+                        serialRecord,
                         attached ? DevicePresence.Attached : DevicePresence.Detached
                     );
             onNewDeviceDiscovered(r);
