@@ -18,7 +18,7 @@ namespace G70xSystem
         /// <param name="_sys"></param>
         public BTP7v1(G70xSys _sys) : base(_sys)
         {
-            oc = SynchronizationContext.Current;
+            context = SynchronizationContext.Current;
         }
 
         /// <summary>

@@ -275,11 +275,11 @@ namespace G70xSystem
                         bfs.FromBase64();
 
                         // We check the returned CRC with the one we calculated here before..
-                        uint result1 = bfs.GetUInt32(0);
+                        uint remoteCRC = bfs.GetUInt32(0);
 
-                        onMessage(firmware.CRC32E.ToString("X8") + " " + result1.ToString("X8"));
+                        onMessage(firmware.CRC32E.ToString("X8") + " " + remoteCRC.ToString("X8"));
 
-                        updateResult = firmware.CRC32E == result1;
+                        updateResult = firmware.CRC32E == remoteCRC;
                         onMessage(updateResult ? "CRC Matches" : "CRC Doesn't Match");
                     }
 

@@ -260,7 +260,7 @@ namespace G70xSystem
                     var pstrs = s.Split(' ');
                     if (pstrs.Length >= 11)
                     {
-                        byte senID = (byte)((byte)pstrs[1][3] - '0');
+                        byte senID = (byte)(pstrs[1][3] - '0');
 
                         if (senID > 0 && senID < 8)
                         {

@@ -15,7 +15,7 @@ namespace G70xSystem
         private volatile bool Online;
         public Soul_V2(ISerial _port)
         {
-            oc = SynchronizationContext.Current;
+            context = SynchronizationContext.Current;
 
             Port = _port ?? ISerial.Dummy;
 
@@ -24,7 +24,7 @@ namespace G70xSystem
         // constructor from SoulSys object
         public Soul_V2(G70xSys _sys) 
         {
-            oc = SynchronizationContext.Current;
+            context = SynchronizationContext.Current;
 
             Port = _sys.Port ?? ISerial.Dummy;
 
@@ -170,7 +170,6 @@ namespace G70xSystem
                         if (lines[1][0] == 'L')
                         {
                             LastResponse = new OperationResult(true, "Calibration OK " + lines[1]);
-                            var blank = new OperationResult(false, string.Empty);
                             await Port.ReadLine("AT+SAVE=" + SaveKey.ToString() + '\r', 150);
                             return true;
                         }
@@ -316,17 +315,17 @@ namespace G70xSystem
                 {
                     if (sw.ElapsedMilliseconds > 500)
                     {
-                        var readLo = new OperationResult();
+                        var result = new OperationResult();
                         await semaphoreWait();
                         try
                         {
                             string cmd = "AT+UPD?" + (char)(Brightness + '0');
                             cmd += '\r';
 
-                            readLo = await Port?.ReadLine(cmd, 500);
-                            if (readLo.Result)
+                            result = await Port?.ReadLine(cmd, 500);
+                            if (result.Result)
                             {
-                                var strs = (readLo.String.Split(','));
+                                var strs = result.String.Split(',');
                                 if (strs.Length > 1)
                                 {
                                     var ba = Convert.FromBase64String(strs[1]);
@@ -335,8 +334,7 @@ namespace G70xSystem
 
                                     if (ba.Length > 11)
                                     {
-                                        var lev = (short)(new ByteBuffer(ba).GetInt16(10));
-                                        up.ActiveTank = lev;
+                                        up.ActiveTank = new ByteBuffer(ba).GetInt16(10);
                                     }
                                     else
                                         up.ActiveTank = 0;

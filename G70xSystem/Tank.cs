@@ -144,7 +144,7 @@ namespace G70xSystem
         
         
         protected volatile bool portTaken;
-        protected System.Threading.SynchronizationContext oc;
+        protected System.Threading.SynchronizationContext context;
 
         public ushort SaveKey { get; set; } = 0;
 
@@ -212,7 +212,7 @@ namespace G70xSystem
         /// <param name="update">Update packet</param>
         public void onUpdate(UpdatePacket update)
         {
-            oc?.Post(delegate (object? oc)
+            context?.Post(delegate (object? state)
             {
                 
                 Update?.Invoke(this, update);
@@ -269,7 +269,7 @@ namespace G70xSystem
         /// <param name="_port">Communication port instance</param>
         public G70xSys(ISerialMP.ISerial _port)
         {
-            oc = SynchronizationContext.Current;
+            context = SynchronizationContext.Current;
             // Save the passed reference
             this.Port = _port;
             
