@@ -46,7 +46,7 @@ public partial class AlarmControl : ContentView
 		InitializeComponent();
         levelSlider.ValueChanged += levelSlider_ValueChanged;
     }
-    public void SetOuputArray(bool[] outputs)
+    public void SetOutputArray(bool[] outputs)
     {
         outputConfig = outputs;
     }

@@ -14,12 +14,12 @@ public partial class FirmwareUpdatePopup : Popup
     private ISerialMP.UniversalDeviceRecord record;
     static string android_file_type = "application/octet-stream";
     static string ios_file_type = "com.pelralio.g709";
-    static string winui_file_tye = ".g709";
+    static string winui_file_type = ".g709";
     static FilePickerFileType customFileType =
                 new FilePickerFileType(
                     new Dictionary<DevicePlatform, IEnumerable<string>>
                     {
-                            { DevicePlatform.WinUI, new[] { winui_file_tye } }, // file extension on winui
+                            { DevicePlatform.WinUI, new[] { winui_file_type } }, // file extension on winui
                             { DevicePlatform.Android, new[] { android_file_type }}, // MIME type android
                             { DevicePlatform.iOS, new[] { ios_file_type} }, // UTType values iOS
                     });
@@ -132,18 +132,18 @@ public partial class FirmwareUpdatePopup : Popup
 
     private void UpdateButton_Clicked(object? sender, EventArgs e)
     {
-        ISerial? Port = null;
+        ISerial? port = null;
         if (record is ISerialMP.Interop.NativeBLE.DeviceRecord nb)
         {
-            Port=nb.MakePort;
+            port=nb.MakePort;
         }
-        if (Port!=null)
+        if (port!=null)
         {
-            this.Port = Port;
-            Port.ConnectionChanged+=Port_ConnectionChanged;
-            Port.LogEvent+=Port_LogEvent;
-            WriteLogLine("Trying to open port "+Port.ToString());
-            Port.Open();
+            this.Port = port;
+            port.ConnectionChanged+=Port_ConnectionChanged;
+            port.LogEvent+=Port_LogEvent;
+            WriteLogLine("Trying to open port "+port.ToString());
+            port.Open();
         }
         else
         {
@@ -170,25 +170,24 @@ public partial class FirmwareUpdatePopup : Popup
                 bool readyToUpdate = false;
 
                 port.Mode = RxMode.CRLF;
-                var x = await port.ReadLine("@?\r", 750);
-                if (x.Result)
+                var mode = await port.ReadLine("@?\r", 750);
+                if (mode.Result)
                 {
-                    WriteLogLine(x.String);
+                    WriteLogLine(mode.String);
                     //We are in the APP, enter the bootloader
-                    if (x.String.Contains("APP"))
+                    if (mode.String.Contains("APP"))
                     {
-                        int p = 0;
-                        string boot = "AT+BOOTL=" + p + "\r";
+                        string boot = "AT+BOOTL=0\r";
                         var sr = await port.ReadLine(boot, 750);
                         if (sr.Result)
                         {
                             WriteLogLine(sr.String+"1");
                             await Task.Delay(500);
                             // test again to make sure we are in the bootloader
-                            x = await port.ReadLine("@?\r", 750);
-                            if (x.Result)
+                            mode = await port.ReadLine("@?\r", 750);
+                            if (mode.Result)
                             {
-                                if (x.String.Contains("BOOT"))
+                                if (mode.String.Contains("BOOT"))
                                 {
                                     readyToUpdate = true;
                                     await Task.Delay(500);
@@ -204,7 +203,7 @@ public partial class FirmwareUpdatePopup : Popup
                             }
                         }
                     }
-                    else if (x.String.Contains("BOOT"))
+                    else if (mode.String.Contains("BOOT"))
                     {
                         readyToUpdate = true;
                     }
@@ -218,11 +217,11 @@ public partial class FirmwareUpdatePopup : Popup
                         var upd = new G709BTP7Updater(port, fw);
                         upd.Message += Upd_Message;
                         pBar.Progress = 0;
-                        upd?.Update();
+                        upd.Update();
                     }
                     else
                     {
-                        port?.Close();
+                        port.Close();
                     }
                 }
                 else
@@ -253,11 +252,11 @@ public partial class FirmwareUpdatePopup : Popup
                     pBar.Progress += progressSlice;
                     break;
                 case "[END]":
-                    if (u?.UpdateSuccessful == true)
+                    if (u.UpdateSuccessful)
                     {
                         //All done jump to app
-                        await u?.JumpToApp();
-                        u?.Port?.Close();
+                        await u.JumpToApp();
+                        u.Port?.Close();
                         await Task.Delay(500);
                         scrollLogToEnd();
                     }

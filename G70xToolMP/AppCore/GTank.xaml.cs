@@ -68,7 +68,7 @@ public partial class GTank : ContentView
         {
             isSelected = value;
             mainBorder.Background = value ? TankColor[tankid] : Brush.Transparent;
-            if (IsCollapsable) { innerBorder.IsVisible = IsSelected ? true : false; }
+            if (IsCollapsable) { innerBorder.IsVisible = IsSelected; }
 
             calibrateButton.InputTransparent = !isSelected;
             enabledCheck.Checkbox.InputTransparent = !isSelected;
@@ -196,7 +196,7 @@ public partial class GTank : ContentView
             }
             else
             {
-                TankException t = (TankException)(level < 114 ? level : 114); // 114 is the highest code shown
+                TankException t = level < (int)TankException.UNK ? (TankException)level : TankException.UNK;
                 idLabel.Text = $" {TankLabels[tankid]} [{t.ToString()}]";
             }
         }

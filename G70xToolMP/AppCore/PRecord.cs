@@ -41,9 +41,9 @@ namespace G70xToolMP.AppCore
 
         protected void update(UniversalDeviceRecord record)
         {
-            if (record is NativeBLE.DeviceRecord msDeviceRecord)
+            if (record is NativeBLE.DeviceRecord bleRecord)
             {
-                byte[] data = msDeviceRecord.ManufacturerData.ToArray();
+                byte[] data = bleRecord.ManufacturerData.ToArray();
                 if (data.Length > 2)
                 {
                     Beacon = Convert.ToBoolean(data[2] & 0x80);
@@ -52,8 +52,7 @@ namespace G70xToolMP.AppCore
                         var tmp = new List<int>();
                         for (int i = 0; i < 8; i++)
                         {
-                            int x = data[i + 3];
-                            tmp.Add(x);
+                            tmp.Add(data[i + 3]);
                         }
                         TankState = tmp;
                         OnPropertyChanged("TankState");

@@ -42,13 +42,13 @@ public partial class SetpointSlider : ContentView
 
     private void Slider_ValueChanged(object sender, ValueChangedEventArgs e)
     {
-        int _oVal = (int)e.OldValue;
-        int _nVal = (int)e.NewValue;
+        int oldValue = (int)e.OldValue;
+        int newValue = (int)e.NewValue;
 
-        if (_oVal != _nVal)
+        if (oldValue != newValue)
         {
-            levelLabel.Text = $"Level: {_nVal} %";
-            ValueChanged?.Invoke(this, new ValueChangedEventArgs(_oVal, _nVal));
+            levelLabel.Text = $"Level: {newValue} %";
+            ValueChanged?.Invoke(this, new ValueChangedEventArgs(oldValue, newValue));
         }
     }
 }

@@ -21,16 +21,16 @@ public partial class SmallTank: ContentView
         }
         set {
             isSelected = value;
-            base.Opacity = (double) (isSelected ? 1f : 0.35f);
-            SolidColorBrush SCB =
+            base.Opacity = isSelected ? 1f : 0.35f;
+            SolidColorBrush stroke =
                 (Application.Current.RequestedTheme == AppTheme.Light)? Brush.Black : Brush.White;
-            mainBorder.Stroke = (Brush)(isSelected ? SCB : Brush.Gray);
+            mainBorder.Stroke = isSelected ? stroke : Brush.Gray;
         }
     }
 
     public event EventHandler Tapped;
     private void borderTapped(object sender, TappedEventArgs e) {
-        this.Tapped?.Invoke(this, ((EventArgs) e));
+        this.Tapped?.Invoke(this, e);
     }
 
     public int State {
@@ -59,20 +59,20 @@ public partial class SmallTank: ContentView
             double prog = 0.0;
             if (level > -1) {
                 if (level < 100)
-                    prog = ((double) level) / 100.0;
+                    prog = level / 100.0;
                 else
                     prog = 1.0;
             }
             pbar.Progress = prog;
         }
         else {
-            if (level < (int)Exception.NA) {
-                Exception exLevel = (Exception)level;
+            if (level < (int)TankException.NA) {
+                TankException exLevel = (TankException)level;
                 label.Text = String.Format("{0} {1}", TankLabels[ID], exLevel.ToString());
                 pbar.Progress = 0.0;
             }
-            else if (level < (int)Exception.UNK) {
-                Exception exLevel = (Exception) level;
+            else if (level < (int)TankException.UNK) {
+                TankException exLevel = (TankException) level;
                 label.Text = String.Format("{0} {1}", TankLabels[ID], exLevel.ToString());
                 pbar.Progress = 0.0;
             }
@@ -107,7 +107,7 @@ public partial class SmallTank: ContentView
 
     #endregion
 
-    private enum Exception : int {
+    private enum TankException : int {
         None = 100, SHT, OPN, BCE, STA, NTO,
         NBO, NCA, CHK, OUT, DIS, INI, BID,
         NA, UNK

@@ -61,18 +61,18 @@ public partial class SystemView : ContentView
 
     #endregion
 
-    #region definitations
+    #region Definitions
     private GTank? focusedTank;
-    protected (int, bool, bool) backup;
+    protected (int, bool, bool) display;
     private int savekey;
     private bool reload;
     private static readonly string android_file_type = "text/plain";
     private static readonly string ios_file_type = "com.pelralio.s7x";
-    private static readonly string winui_file_tye = ".s7x";
+    private static readonly string winui_file_type = ".s7x";
     private static readonly FilePickerFileType customFileType =
     new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>>
     {
-                    { DevicePlatform.WinUI, new[] { winui_file_tye } },
+                    { DevicePlatform.WinUI, new[] { winui_file_type } },
                     { DevicePlatform.Android, new[] { android_file_type } },
                     { DevicePlatform.iOS, new[] { ios_file_type } },
     });
@@ -85,7 +85,7 @@ public partial class SystemView : ContentView
         {
             button.IsEnabled = false;
 
-            if (await Sys?.CalibrateLPG())
+            if (await Sys.CalibrateLPG())
             {
                 await AppX.Page.DisplayAlert("Calibration OK", this.Sys.LastResponse.String, "OK");
             }
@@ -121,8 +121,7 @@ public partial class SystemView : ContentView
         if (sys != null)
         {
             displayPanel.IsVisible = sys is BTP7v1;
-            shutdownControl.IsVisible = sys as Soul_V1 == null;
-            keypadButton.IsVisible = sys is BTP7v1;
+            shutdownControl.IsVisible = sys is not Soul_V1;
             keypadButton.IsVisible = sys is BTP7v1;
 
             if (Sys != null) Sys.Update -= Sys_Update;
@@ -180,13 +179,13 @@ public partial class SystemView : ContentView
         brLabel.Text = "BR " + brSlider.Value.ToString();
         slider_val = (int)brSlider.Value;
 
-        backup.Item1 = sys.Brightness;
-        backup.Item2 = sys.AlwaysOnDisplay;
-        backup.Item3 = sys.C4PMode;
+        display.Item1 = sys.Brightness;
+        display.Item2 = sys.AlwaysOnDisplay;
+        display.Item3 = sys.C4PMode;
 
         var flags = sys.OutputPolarity.ToArray();
-        warningControl.SetOuputArray(flags);
-        shutdownControl.SetOuputArray(flags);
+        warningControl.SetOutputArray(flags);
+        shutdownControl.SetOutputArray(flags);
 
         await Task.Delay(50);
 
@@ -341,9 +340,9 @@ public partial class SystemView : ContentView
         bool panelModified = false;
         if (Sys != null)
         {
-            panelModified |= (Sys.Brightness != backup.Item1);
-            panelModified |= (Sys.AlwaysOnDisplay != backup.Item2);
-            panelModified |= (Sys.C4PMode != backup.Item3);
+            panelModified |= (Sys.Brightness != display.Item1);
+            panelModified |= (Sys.AlwaysOnDisplay != display.Item2);
+            panelModified |= (Sys.C4PMode != display.Item3);
 
             setDisplayPanelModified(panelModified);
         }
@@ -374,9 +373,9 @@ public partial class SystemView : ContentView
         if (Sys != null)
         {
             Sys.SaveKey = (ushort)savekey;
-            Sys.Brightness = (byte)backup.Item1;
-            Sys.C4PMode = backup.Item3;
-            Sys.AlwaysOnDisplay = backup.Item2;
+            Sys.Brightness = (byte)display.Item1;
+            Sys.C4PMode = display.Item3;
+            Sys.AlwaysOnDisplay = display.Item2;
 
             for (int i = 0; i < tanks.Count; i++)
             {
@@ -385,7 +384,7 @@ public partial class SystemView : ContentView
 
             await Sys.Write();
 
-            await Application.Current.Windows[0].Page.DisplayAlert("", Sys.LastResponse.String, "OK");
+            await AppX.Page.DisplayAlert("", Sys.LastResponse.String, "OK");
         }
     }
 
@@ -393,7 +392,7 @@ public partial class SystemView : ContentView
     {
         if (Sys != null)
         {
-            backup.Item2 = alwaysonCheck.IsChecked;
+            display.Item2 = alwaysonCheck.IsChecked;
             checkIfDisplayPanelIsModified();
         }
     }
@@ -402,7 +401,7 @@ public partial class SystemView : ContentView
     {
         if (Sys != null)
         {
-            backup.Item3 = c4pModeCheck.IsChecked;
+            display.Item3 = c4pModeCheck.IsChecked;
             checkIfDisplayPanelIsModified();
         }
     }
@@ -484,14 +483,14 @@ public partial class SystemView : ContentView
             await AppX.Page.DisplayAlert("Error", "Invalid Preset File", "Ok");
     }
 
-    protected Task saveSettings() => SavePreset(Sys, tanks, backup);
+    protected Task saveSettings() => SavePreset(Sys, tanks, display);
 
     /// <summary>Saves the system with the tank and display edits held as a .s7x preset (SystemView's and Soul2Control's Save).</summary>
     internal static async Task SavePreset(G70xSys system, IList<GTank> tanks, (int, bool, bool) display)
     {
-        var Sys = new Soul_V2(system) { Brightness = (byte)display.Item1, AlwaysOnDisplay = display.Item2, C4PMode = display.Item3 };
-        Sys.Import(system);
-        for (int i = 0; i < tanks.Count; i++) Sys.Tanks[i].Import(tanks[i].TankData);     // the edits held, as Write sends them
+        var preset = new Soul_V2(system) { Brightness = (byte)display.Item1, AlwaysOnDisplay = display.Item2, C4PMode = display.Item3 };
+        preset.Import(system);
+        for (int i = 0; i < tanks.Count; i++) preset.Tanks[i].Import(tanks[i].TankData);     // the edits held, as Write sends them
         var status = await Permissions.CheckStatusAsync<Permissions.StorageWrite>();
 
         if (status == PermissionStatus.Granted)
@@ -504,7 +503,7 @@ public partial class SystemView : ContentView
                     WriteIndented = true,
                 };
 
-                string jsonString = JsonSerializer.Serialize(Sys, options);
+                string jsonString = JsonSerializer.Serialize(preset, options);
 
                 using MemoryStream stream = new MemoryStream(System.Text.Encoding.Default.GetBytes(jsonString));
 
@@ -513,7 +512,7 @@ public partial class SystemView : ContentView
                 try
                 {
                     AppX.DialogIsOpen = true;
-                    await CommunityToolkit.Maui.Storage.FileSaver.Default.SaveAsync(date + winui_file_tye, stream);
+                    await CommunityToolkit.Maui.Storage.FileSaver.Default.SaveAsync(date + winui_file_type, stream);
                 }
                 catch (Exception ex)
                 {
@@ -537,7 +536,7 @@ public partial class SystemView : ContentView
         if (tank != null)
         {
             int index = (int)tank.ID;                       // Guaranteed conversion
-            G70xSystem.Tank tankView = Sys.Tanks[index];
+            G70xSystem.Tank systemTank = Sys.Tanks[index];
 
             if (focusedTank != null)
             {
@@ -549,8 +548,8 @@ public partial class SystemView : ContentView
             focusedTank.IsSelected = true;
             focusedTank.Opacity = 150 / 100.0;
 
-            warningControl.SetTank(tank, tankView);
-            shutdownControl.SetTank(tank, tankView);
+            warningControl.SetTank(tank, systemTank);
+            shutdownControl.SetTank(tank, systemTank);
 
             if (focusedTank.ID == TankId.LPG)
             {
@@ -599,13 +598,13 @@ public partial class SystemView : ContentView
             {
                 slider_val = selected;
                 brLabel.Text = "BR " + slider_val.ToString();
-                backup.Item1 = (byte)(slider_val - 1);     //1..10 => 0..9
+                display.Item1 = (byte)(slider_val - 1);     //1..10 => 0..9
                 checkIfDisplayPanelIsModified();
             }
         }
     }
 
-    private void Caibrate_Button_Clicked(object? sender, EventArgs e)
+    private void Calibrate_Button_Clicked(object? sender, EventArgs e)
     {
 
     }

@@ -100,7 +100,7 @@ public class ControlTests
     public void AlarmControl_SliderAndRadiosReachTheTank()
     {
         var control = new AlarmControl { IsWarning = true };
-        control.SetOuputArray(new bool[12]);
+        control.SetOutputArray(new bool[12]);
         var tank = new GTank { ID = TankId.Black_1 };
         control.SetTank(tank, tank.TankData.Clone());
         var modified = new List<GTank>();
