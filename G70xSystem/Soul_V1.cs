@@ -67,7 +67,7 @@ namespace G70xSystem
 
             await Task.Run(() =>
             {
-                for (int i = 0; i < 7; i++)
+                for (int i = 0; i < (int)TankID.LPG; i++)
                 {
                     n = "0";
                     if (Tanks[i].Enabled)
@@ -79,7 +79,7 @@ namespace G70xSystem
                     s.Append(n + ",");
                 }
                 n = "0";
-                if (Tanks[7].Enabled)
+                if (Tanks[(int)TankID.LPG].Enabled)
                     n = "1";
                 s.Append(n + "\r");
             });
@@ -91,7 +91,7 @@ namespace G70xSystem
             var s = new StringBuilder("AT+TKCONFIG=");
             string n = "0";
 
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < (int)TankID.LPG; i++)
             {
                 n = "0";
                 if (Tanks[i].Enabled)
@@ -103,7 +103,7 @@ namespace G70xSystem
                 s.Append(n + ",");
             }
             n = "0";
-            if (Tanks[7].Enabled)
+            if (Tanks[(int)TankID.LPG].Enabled)
                 n = "1";
             s.Append(n + "\r");
             Console.WriteLine(s.ToString());
@@ -236,11 +236,11 @@ namespace G70xSystem
                     var pstrs = s.Split(' ');
                     if (pstrs.Length >= 10)
                     {
-                        Tanks[7].Name = GetIdString(7);
-                        Tanks[7].Enabled = true;
-                        Tanks[7].StackCal = true;
+                        Tanks[(int)TankID.LPG].Name = GetIdString((int)TankID.LPG);
+                        Tanks[(int)TankID.LPG].Enabled = true;
+                        Tanks[(int)TankID.LPG].StackCal = true;
                         if (s.Contains("Out of Calibration"))
-                            Tanks[7].StackCal = false;
+                            Tanks[(int)TankID.LPG].StackCal = false;
                     }
                 }
                 else if (s.Contains("OK"))

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using HidSharp;
-using TaskEx = System.Threading.Tasks.Task;
 
 namespace ISerialMP
 {
@@ -50,7 +49,7 @@ namespace ISerialMP
                 HidSharp.HidDevice? d = null;
                 try
                 {
-                    await TaskEx.Run(() =>
+                    await Task.Run(() =>
                     {
                         if (DevInfo?.DevicePath.Equals(string.Empty) != true)
                         {
@@ -90,13 +89,13 @@ namespace ISerialMP
             return new OperationResult(false, "HID Device already open");
         }
 
-        public override async TaskEx Write(byte[] data)
+        public override async Task Write(byte[] data)
         {
             await pLock.WaitAsync(); // one transfer at a time, so that the reports of two writes do not interleave
             try
             {
                 if (txQueue.Count == 0)
-                    await TaskEx.Run(async () =>
+                    await Task.Run(async () =>
                     {
                         ByteBuffer buff = new ByteBuffer(data);
                         do
@@ -229,7 +228,7 @@ namespace ISerialMP
                     Scanning = true;
                 else return;
 
-                TaskEx.Run(() =>
+                Task.Run(() =>
                 {
                     var sw = new System.Diagnostics.Stopwatch();
                     if (duration > 0)

@@ -1,5 +1,4 @@
 using System.IO.Ports;
-using TaskEx = System.Threading.Tasks.Task;
 
 namespace ISerialMP
 {
@@ -106,7 +105,7 @@ namespace ISerialMP
                     if (prop.StopBits != StopBits.NotSet) p.StopBits = (System.IO.Ports.StopBits)prop.StopBits;
                     p.DataBits = prop.DataBits;
                 }
-                await TaskEx.Run(() =>
+                await Task.Run(() =>
                  {
                      try
                      {
@@ -244,7 +243,7 @@ namespace ISerialMP
                     Scanning = true;
                 else return;
 
-                TaskEx.Run(() =>
+                Task.Run(() =>
                 {
                     var sw = new System.Diagnostics.Stopwatch();
                     if (duration > 0)

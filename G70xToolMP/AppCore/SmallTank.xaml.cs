@@ -93,14 +93,14 @@ public partial class SmallTank: ContentView
     }
 
     public static readonly BindableProperty IDProperty =
-        BindableProperty.Create(nameof(ID), typeof(int), typeof(SmallTank), 8,
+        BindableProperty.Create(nameof(ID), typeof(int), typeof(SmallTank), (int)TankId.Unknown,
             BindingMode.TwoWay,
             propertyChanged: OnIDChanged);
     
     private static void OnIDChanged(BindableObject bindable, object oldValue, object newValue) {
         SmallTank smallTank = (SmallTank) bindable;
         int id = (int) newValue;
-        id = (id < 8) ? id : 8;
+        id = (id < (int)TankId.Unknown) ? id : (int)TankId.Unknown;
         smallTank.mainBorder.Background = GTank.TankColor[id];
         smallTank.label.Text = GTank.TankLabels[id];
     }
